@@ -1,0 +1,138 @@
+using System;
+using System.Numerics;
+using Mafi;
+using Mafi.Collections.ImmutableCollections;
+using Mafi.Core;
+using Mafi.Core.Buildings.FuelStations;
+using Mafi.Core.Buildings.NuclearReactor;
+using Mafi.Core.Entities.Dynamic;
+using Mafi.Core.Entities.Static;
+using Mafi.Core.Mods;
+using Mafi.Core.Network;
+using Mafi.Core.Products;
+using Mafi.Core.Prototypes;
+using Mafi.Core.Research;
+using Mafi.Core.Vehicles.Excavators;
+using Mafi.Core.Vehicles.Trucks;
+using Mafi.Unity;
+namespace RecipesPP
+{
+    /// <summary>
+    /// Defines the battery charging station and battery vehicles, derived from existing vehicle
+    /// protos.
+    /// </summary>
+    internal class BatteryVehiclesData : IModData
+    {
+        public static readonly StaticEntityProto.ID BatteryStationId = new StaticEntityProto.ID("FuelStationBattery");
+        public static readonly DynamicEntityProto.ID TruckT2BatteryId = new DynamicEntityProto.ID("TruckT2Battery");
+        public static readonly DynamicEntityProto.ID TruckT3LooseBatteryId = new DynamicEntityProto.ID("TruckT3LooseBattery");
+        public static readonly DynamicEntityProto.ID TruckT3FluidBatteryId = new DynamicEntityProto.ID("TruckT3FluidBattery");
+        public static readonly DynamicEntityProto.ID HeavyHaulerBatteryId = new DynamicEntityProto.ID("TruckHeavyHaulerBattery");
+        public static readonly DynamicEntityProto.ID TerexBatteryId = new DynamicEntityProto.ID("TruckTerexBattery");
+        public static readonly DynamicEntityProto.ID HeavyTankerBatteryId = new DynamicEntityProto.ID("TruckHeavyTankerBattery");
+        public static readonly DynamicEntityProto.ID ExcavatorHugeBatteryId = new DynamicEntityProto.ID("ExcavatorHugeBattery");
+        public static readonly Proto.ID BatteryGroupId = new Proto.ID("RecipesPP_BatteryGroup");
+        public static readonly ResearchNodeProto.ID BatteryVehiclesResearchId = new ResearchNodeProto.ID("RecipesPP_BatteryVehicles");
+        private const string STATION_ICON = "Assets/Unity/Generated/Icons/LayoutEntity/FuelStationT2.png";
+        private const string ICON_T2 = "Assets/Unity/Generated/Icons/Vehicle/TruckT2.png"; 
+        private const string ICON_T3L = "Assets/Unity/Generated/Icons/Vehicle/TruckT3Loose.png";
+        private const string ICON_T3F = "Assets/Unity/Generated/Icons/Vehicle/TruckT3Fluid.png";
+        private const string HEAVY_HAULER_ICON = "GameplayPP/Icons/HeavyHaulerOrange.png"; 
+        private const string TEREX_ICON = "GameplayPP/Icons/TerexTruck.png";
+        private const string HEAVY_TANKER_ICON = "GameplayPP/Icons/HeavyTanker.png";   
+        private const string EXCAVATOR_ICON = "GameplayPP/Icons/HugeExcavatorDarkOrange.png";
+        /// <summary>
+        /// Builds a new array, leaving the base TruckT2 offsets as they are.
+        /// </summary>
+        private static ImmutableArray<Vector3> scaledFlatBedOffsets()
+        {
+            ImmutableArray<Vector3> immutableArray = FlatBedAttachmentProto.Gfx.ProductOffsetsTruckT2();
+            Vector3[] array = new Vector3[immutableArray.Length];
+            for (int i = 0; i < immutableArray.Length; i++)
+            {
+                // Each product offset is raised by 0.55 on Y. X and Z stay the same.
+                array[i] = new Vector3(immutableArray[i].X, immutableArray[i].Y + 0.55f, immutableArray[i].Z);
+            }
+            return array.ToImmutableArray();
+        }
+        private DrivingData getT3HalfSpeedDrivingData(TruckProtoBuilder builder)
+        {
+            // GetOrThrow throws unless TruckT3Loose is already in the database, so this must run
+            // after the base vehicles are registered.
+            DrivingData drivingData = builder.ProtosDb.GetOrThrow<TruckProto>(new DynamicEntityProto.ID("TruckT3Loose")).DrivingData;
+            // Both speeds are 65% of the TruckT3Loose values. The last two arguments are zero, not
+            // copied from the source.
+            return new DrivingData(drivingData.MaxForwardsSpeed.ScaledBy(65.Percent()), drivingData.MaxBackwardsSpeed.ScaledBy(65.Percent()), drivingData.SteeringSpeedMult, drivingData.Acceleration, drivingData.Braking, drivingData.MaxSteeringAngle, drivingData.MaxSteeringSpeed, drivingData.BrakingConservativness, drivingData.SteeringAxleOffset, drivingData.NonSteeringAxleOffset, default(Fix32), default(RelTile1f));
+        }
+        private DrivingData getTankerDrivingData(TruckProtoBuilder builder)
+        {
+            DrivingData drivingData = builder.ProtosDb.GetOrThrow<TruckProto>(new DynamicEntityProto.ID("TruckT3Loose")).DrivingData;
+            // The forward speed is scaled twice, to 58% and then 110%, about 63.8% overall. A
+            // speed of 10 becomes 5.8 and then 6.38.
+            RelTile1f maxForwardsSpeed = drivingData.MaxForwardsSpeed.ScaledBy(58.Percent());
+            RelTile1f rhs = maxForwardsSpeed.ScaledBy(110.Percent());
+            // The backward speed gets the same two scalings, stored through the reused local.
+            maxForwardsSpeed = drivingData.MaxBackwardsSpeed.ScaledBy(58.Percent());
+            RelTile1f rhs2 = maxForwardsSpeed.ScaledBy(110.Percent());
+            Percent steeringSpeedMult = drivingData.SteeringSpeedMult;
+            RelTile1f acceleration = drivingData.Acceleration;
+            RelTile1f braking = drivingData.Braking;
+            AngleDegrees1f maxSteeringAngle = drivingData.MaxSteeringAngle;
+            AngleDegrees1f maxSteeringSpeed = drivingData.MaxSteeringSpeed;
+            Fix32 brakingConservativness = drivingData.BrakingConservativness;
+            RelTile1f steeringAxleOffset = drivingData.SteeringAxleOffset;
+            RelTile1f nonSteeringAxleOffset = drivingData.NonSteeringAxleOffset;
+            Fix32 defOffsetSpeedByAngle;
+            defOffsetSpeedByAngle = default(Fix32);
+            Fix32 defOffsetSpeedByAngle2 = defOffsetSpeedByAngle;
+            // The local now holds the zero value for the last constructor argument, not a speed.
+            maxForwardsSpeed = default(RelTile1f);
+            return new DrivingData(rhs, rhs2, steeringSpeedMult, acceleration, braking, maxSteeringAngle, maxSteeringSpeed, brakingConservativness, steeringAxleOffset, nonSteeringAxleOffset, defOffsetSpeedByAngle2, maxForwardsSpeed);
+        }
+        private ExcavatorProto createExcavatorBattery(ProtoRegistrator registrator, ProtosDb protosDb)
+        {
+            ExcavatorProto orThrow = protosDb.GetOrThrow<ExcavatorProto>(new DynamicEntityProto.ID("ExcavatorHuge"));
+            // GetField returns null if the public Graphics field is renamed or moved to a base
+            // class, because DeclaredOnly is set, and the cast below then throws.
+            var gfxField = typeof(ExcavatorProto).GetField("Graphics", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly);
+            ExcavatorProto.Gfx gfx = (ExcavatorProto.Gfx)gfxField.GetValue(orThrow);
+            // A copy of the base graphics with only the icon replaced by EXCAVATOR_ICON.
+            var newGfx = new ExcavatorProto.Gfx(gfx.PrefabPath, gfx.FrontContactPtsOffset, gfx.RearContactPtsOffset, gfx.DustParticles, gfx.ExhaustParticlesSpec, gfx.EngineSoundPath, gfx.MovementSoundPath, gfx.CabinModelName, gfx.LeftTrackModelName, gfx.RightTrackModelName,  gfx.SpacingBetweenTracks, gfx.TrackTextureLength, gfx.IdleStateName, gfx.PileParentPath, gfx.PileModelName, gfx.DigSounds, gfx.DumpSounds, Option.Some(EXCAVATOR_ICON), gfx.CabinAngleCompensation);
+            // Reads the private truck-compatibility predicate of the base excavator, so the
+            // battery variant accepts the same trucks. A rename of m_isTruckSupportedFunc makes
+            // GetValue throw.
+            var truckSelector = typeof(ExcavatorProto).GetField("m_isTruckSupportedFunc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Func<TruckProto, bool> value = (Func<TruckProto, bool>)truckSelector.GetValue(orThrow);
+            Option<FuelTankProto> fuelTankProto = orThrow.FuelTankProto;
+            FuelTankProto fuelTank;
+            if (fuelTankProto.HasValue)
+            {
+                FuelTankProto value2 = fuelTankProto.Value;
+                // The battery lasts 75% as long as the base fuel, truncated by the int cast. For
+                // example, 1001 ticks becomes 750. Capacity is the base capacity plus 15.
+                Duration duration = Duration.FromTicks((int)((double)value2.Duration.Ticks * 0.75));
+                fuelTank = registrator.FuelTankProtoBuilder.Start(ExcavatorHugeBatteryId).SetReserve(value2.ReserveDuration).SetProduct(BatteryData.ChargedBatteryId, value2.Capacity + new Quantity(15), duration).BuildTank();
+            }
+            else
+            {
+                // Used only when the base excavator has no fuel tank. The reserve, 35 cells and 9
+                // minutes are fixed here.
+                fuelTank = registrator.FuelTankProtoBuilder.Start(ExcavatorHugeBatteryId).SetReserve(2.Minutes()).SetProduct(BatteryData.ChargedBatteryId, new Quantity(35), 9.Minutes()).BuildTank();
+            }
+            Proto.Str str = Proto.CreateStr(ExcavatorHugeBatteryId, ModTranslation.Get("Huge Excavator B"), ModTranslation.Get("Battery-electric Huge Excavator with bucket capacity of 85. 20% slower. Runs on charged 18650 cells with zero pollution."), "name of the huge excavator battery vehicle");
+            ExcavatorProto excavatorProto = new ExcavatorProto(ExcavatorHugeBatteryId, str, orThrow.EntitySize, orThrow.Costs, orThrow.DrivingData, orThrow.RotatingCabinDriverProto, 85.Quantity(), orThrow.MinMiningDistance, orThrow.MaxMiningDistance, orThrow.MinedThicknessByDistance, orThrow.MineAnimations, orThrow.DumpAnimations, Option.Some(fuelTank), orThrow.PathFindingParams, orThrow.DisruptionByDistance, 180.Seconds(), value, newGfx, Option<DrivingEntityProto>.None, orThrow.VehicleQuotaCost, orThrow.MaxMiningOceanDepth);
+            protosDb.Add(excavatorProto, false);
+            return excavatorProto;
+        }
+        /// <summary>
+        /// Returns a builder callback that captures the id, size and duration. Every tank uses
+        /// charged cells and a fixed 2-minute reserve.
+        /// </summary>
+        private static Func<FuelTankProtoBuilder, FuelTankProto> makeBatteryFuelTank(DynamicEntityProto.ID vehicleId, Quantity tankSize, Duration duration){ 
+            return delegate(FuelTankProtoBuilder tb)
+            {
+                return tb.Start(vehicleId).SetReserve(2.Minutes()).SetProduct(BatteryData.ChargedBatteryId, tankSize, duration).BuildTank();
+            };
+        }
+    }
+}
