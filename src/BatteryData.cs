@@ -62,22 +62,24 @@ namespace RecipesPP {
             // --- 1. Cell items (countable, stack 1) ----------------------------------------
             var emptyProto = ProductCompat.CreateCountable(
                 id: EmptyBatteryId,
-                proto: Proto.CreateStr(EmptyBatteryId,
+                strings: Proto.CreateStr(EmptyBatteryId,
                     ModTranslation.Get("18650 Battery (Empty)"),
                     (string)null,
                     ModTranslation.Get("A depleted 18650 lithium cell. Charge it in the Battery Plant to store energy, then run trucks on it.")),
-                modelPath: EMPTY_MODEL,
-                customIconKey: Option<string>.Create(BATTERY_ICON_KEY));
+                prefabPath: EMPTY_MODEL,
+                iconPath: Option<string>.Create(BATTERY_ICON_KEY),
+                packingMode: CountableProductStackingMode.Auto, maxPerTransportedProduct: new Quantity(1), isStorable: true);
             protosDb.Add(emptyProto, false);
 
             var chargedProto = ProductCompat.CreateCountable(
                 id: ChargedBatteryId,
-                proto: Proto.CreateStr(ChargedBatteryId,
+                strings: Proto.CreateStr(ChargedBatteryId,
                     ModTranslation.Get("18650 Battery (Charged)"),
                     (string)null,
                     ModTranslation.Get("A charged 18650 lithium cell holding stored energy. Used as clean fuel for battery trucks.")),
-                modelPath: CHARGED_MODEL,
-                customIconKey: Option<string>.Create(BATTERY_ICON_KEY));
+                prefabPath: CHARGED_MODEL,
+                iconPath: Option<string>.Create(BATTERY_ICON_KEY),
+                packingMode: CountableProductStackingMode.Auto, maxPerTransportedProduct: new Quantity(1), isStorable: true);
             protosDb.Add(chargedProto, false);
 
             // --- 2. Battery Plant building --------------------------------------------------

@@ -4,14 +4,13 @@ using Mafi;
 using Mafi.Collections.ImmutableCollections;
 using Mafi.Core;
 using Mafi.Core.Buildings.FuelStations;
-using Mafi.Core.Buildings.NuclearReactor;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Mods;
-using Mafi.Core.Network;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Research;
+using Mafi.Core.Vehicles;
 using Mafi.Core.Vehicles.Excavators;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Unity;
@@ -41,6 +40,71 @@ namespace RecipesPP
         private const string TEREX_ICON = "GameplayPP/Icons/TerexTruck.png";
         private const string HEAVY_TANKER_ICON = "GameplayPP/Icons/HeavyTanker.png";   
         private const string EXCAVATOR_ICON = "GameplayPP/Icons/HugeExcavatorDarkOrange.png";
+        /// <summary>
+        /// Registers the Battery Station, the battery trucks and excavator, their vehicle group and
+        /// the research node that unlocks them. Battery Technology and both cells must already be
+        /// registered.
+        /// </summary>
+        public void RegisterData(ProtoRegistrator registrator)
+        {
+            ProtosDb protosDb = registrator.PrototypesDb;
+
+            // The base fuel station, fuelled by charged cells on the flat port A. The empty cells
+            // leave through the output ports X and Y.
+            registrator.FuelStationProtoBuilder
+                .Start(ModTranslation.Get("Battery Station"), BatteryStationId, protosDb.GetOrThrow<FuelStationProto>(new StaticEntityProto.ID("FuelStation")))
+                .Description(ModTranslation.Get("Charges battery vehicles with charged 18650 cells and sends the empty cells out through its output ports."))
+                .SetFuel(BatteryData.ChargedBatteryId)
+                .SetLayout(
+                    "A#>[3][3][3]>#X",
+                    "   [3][3][3]>#Y")
+                .SetCustomIconPath(STATION_ICON)
+                .BuildAndAdd();
+
+            DynamicEntityProto[] vehicles = {
+                startBatteryTruck(registrator, TruckT2BatteryId, "Truck T2 B", "Battery-electric pickup truck with a raised flat bed. Runs on charged 18650 cells with zero pollution.", "TruckT2", ICON_T2)
+                    .SetProductOffsets(scaledFlatBedOffsets()).BuildAndAdd(),
+                startBatteryTruck(registrator, TruckT3LooseBatteryId, "Dump Truck B", "Battery-electric dump truck. 35% slower. Runs on charged 18650 cells with zero pollution.", "TruckT3Loose", ICON_T3L)
+                    .SetDrivingData(getT3HalfSpeedDrivingData).BuildAndAdd(),
+                startBatteryTruck(registrator, TruckT3FluidBatteryId, "Tank Truck B", "Battery-electric tank truck. 35% slower. Runs on charged 18650 cells with zero pollution.", "TruckT3Fluid", ICON_T3F)
+                    .SetDrivingData(getT3HalfSpeedDrivingData).BuildAndAdd(),
+                startBatteryTruck(registrator, HeavyHaulerBatteryId, "Heavy Hauler B", "Battery-electric heavy hauler. 35% slower. Runs on charged 18650 cells with zero pollution.", "TruckT3Loose", HEAVY_HAULER_ICON)
+                    .SetDrivingData(getT3HalfSpeedDrivingData).BuildAndAdd(),
+                startBatteryTruck(registrator, TerexBatteryId, "Terex Truck B", "Battery-electric haul truck. 35% slower. Runs on charged 18650 cells with zero pollution.", "TruckT3Loose", TEREX_ICON)
+                    .SetDrivingData(getT3HalfSpeedDrivingData).BuildAndAdd(),
+                startBatteryTruck(registrator, HeavyTankerBatteryId, "Heavy Tanker B", "Battery-electric heavy tanker. Runs on charged 18650 cells with zero pollution.", "TruckT3Fluid", HEAVY_TANKER_ICON)
+                    .SetDrivingData(getTankerDrivingData).BuildAndAdd(),
+                createExcavatorBattery(registrator, protosDb),
+            };
+            protosDb.Add(new VehicleGroupProto(BatteryGroupId, Proto.CreateStr(BatteryGroupId, ModTranslation.Get("Battery vehicles")), vehicles.ToImmutableArray()));
+
+            var research = registrator.ResearchNodeProtoBuilder
+                .Start(ModTranslation.Get("Battery Vehicles"), BatteryVehiclesResearchId, 50, "title of a research node in the research tree")
+                .Description(ModTranslation.Get("Unlocks the Battery Station and the battery trucks and excavator."), "description of a research node")
+                .SetGridPosition(new Vector2i(152, -3))
+                .AddParents(protosDb.GetOrThrow<ResearchNodeProto>(BatteryData.BatteryTechResearchId))
+                .AddLayoutEntityToUnlock(BatteryStationId)
+                .AddProductIcon(BatteryData.ChargedBatteryId);
+            foreach (DynamicEntityProto vehicle in vehicles)
+            {
+                research.AddVehicleToUnlock(vehicle.Id);
+            }
+            research.BuildAndAdd();
+        }
+        /// <summary>
+        /// Starts a truck from its base truck, with the icon and a battery tank of the base tank's
+        /// capacity and duration.
+        /// </summary>
+        private static TruckProtoBuilder.State startBatteryTruck(ProtoRegistrator registrator, DynamicEntityProto.ID id, string name, string description, string baseTruckId, string icon)
+        {
+            TruckProto baseTruck = registrator.PrototypesDb.GetOrThrow<TruckProto>(new DynamicEntityProto.ID(baseTruckId));
+            FuelTankProto baseTank = baseTruck.FuelTankProto.Value;
+            return registrator.TruckProtoBuilder
+                .Start(ModTranslation.Get(name), id, baseTruck)
+                .Description(ModTranslation.Get(description))
+                .SetFuelTank(makeBatteryFuelTank(id, baseTank.Capacity, baseTank.Duration))
+                .SetCustomIconPath(icon);
+        }
         /// <summary>
         /// Builds a new array, leaving the base TruckT2 offsets as they are.
         /// </summary>

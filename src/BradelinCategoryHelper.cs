@@ -1,6 +1,5 @@
 using Mafi;
 using Mafi.Base;
-using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Mods;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Entities.Static.Layout;

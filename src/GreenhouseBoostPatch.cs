@@ -12,7 +12,6 @@ using Mafi.Core.Ports;
 using Mafi.Core.Ports.Io;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
-using Mafi.Core.Syncers;
 using Mafi.Localization;
 using Mafi.Unity.Ui.Inspectors;
 using Mafi.Unity.Ui.Library.Inspectors;

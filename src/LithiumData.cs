@@ -36,11 +36,11 @@ namespace RecipesPP
                         "Must be processed before use.")),
                 isTradable: false,
                 isVisibleToPlayer: true,
-                gfx: ProductCompat.CreateLooseGfx(registrator.PrototypesDb,
+                gfx: (LooseProductProto.Gfx)ProductCompat.CreateLooseGfx(registrator.PrototypesDb,
                     "Assets/Base/Transports/ConveyorLoose/PileSmooth.prefab",
                     "Assets/Base/Products/Loose/Quartz.mat",
-                    isFluid: false, new ColorRgba(0x9AA7B0, 255),
-                    iconPath: Option<string>.Create(LITHIUM_ICON_KEY)));
+                    useRoughPileMeshes: false, new ColorRgba(0x9AA7B0, 255), null,
+                    customIconPath: Option<string>.Create(LITHIUM_ICON_KEY)));
             // The proto is added to PrototypesDb right after it is built, so later registration
             // can look up this product by LithiumId.
             registrator.PrototypesDb.Add(lithiumProto);
@@ -52,11 +52,11 @@ namespace RecipesPP
                     ModTranslation.Get("Refined lithium, processed from raw lithium and brine.")),
                 isTradable: false,
                 isVisibleToPlayer: true,
-                gfx: ProductCompat.CreateLooseGfx(registrator.PrototypesDb,
+                gfx: (LooseProductProto.Gfx)ProductCompat.CreateLooseGfx(registrator.PrototypesDb,
                     "Assets/Base/Transports/ConveyorLoose/PileSmooth.prefab",
                     "Assets/Base/Products/Loose/Quartz.mat",
-                    isFluid: false, new ColorRgba(0xC8CCD0, 255),
-                    iconPath: Option<string>.Create(REFINED_LITHIUM_ICON_KEY)));
+                    useRoughPileMeshes: false, new ColorRgba(0xC8CCD0, 255), null,
+                    customIconPath: Option<string>.Create(REFINED_LITHIUM_ICON_KEY)));
             // Refined lithium reuses the same pile prefab and quartz material as the raw form.
             // Only the lighter colour and the icon set the two apart.
             registrator.PrototypesDb.Add(refinedLithiumProto);

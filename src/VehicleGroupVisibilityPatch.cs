@@ -20,6 +20,18 @@ public static class VehicleGroupVisibilityPatch
     private static string s_batteryGroupId;
 
     /// <summary>
+    /// Takes the battery group's id and patches the proto lock-state setter with
+    /// SetUnlockedStatePrefix. The project has no synthetic vehicle group, so s_syntGroupId stays
+    /// null.
+    /// </summary>
+    public static void Apply(Harmony harmony)
+    {
+        s_batteryGroupId = BatteryVehiclesData.BatteryGroupId.Value;
+        harmony.Patch(AccessTools.Method(typeof(Proto), nameof(Proto.SetUnlockedState)),
+            prefix: new HarmonyMethod(typeof(VehicleGroupVisibilityPatch), nameof(SetUnlockedStatePrefix)));
+    }
+
+    /// <summary>
     /// Prefix for the proto lock-state setter: any unlock request for our vehicle
     /// group protos gets isUnlocked=false forced.
     /// </summary>

@@ -1,0 +1,126 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using HarmonyLib;
+using Mafi;
+using Mafi.Core;
+using Mafi.Core.Buildings.Farms;
+using Mafi.Core.Buildings.FuelStations;
+using Mafi.Core.Buildings.Settlements;
+using Mafi.Core.Entities;
+using Mafi.Core.Entities.Dynamic;
+using Mafi.Core.Entities.Static;
+using Mafi.Core.Factory.ComputingPower;
+using Mafi.Core.Factory.Machines;
+using Mafi.Core.Population;
+using Mafi.Core.Ports.Io;
+using Mafi.Core.Products;
+using Mafi.Core.Prototypes;
+using Mafi.Core.Research;
+using Mafi.Core.Vehicles;
+using Mafi.Core.Vehicles.Trucks;
+using Mafi.Unity;
+using Mafi.Unity.Entities;
+using Mafi.Unity.Entities.Static;
+using Mafi.Unity.Ui.ProtoPopups;
+using Mafi.Unity.Ui.Vehicles;
+using Mafi.Unity.UiToolkit.Library;
+using UnityEngine;
+using Xunit;
+using static RecipesPP.Tests.TestGame;
+
+namespace RecipesPP.Tests
+{
+    /// <summary>The mod's runtime jobs, driven from the game's own events on the game booted once.</summary>
+    public class RuntimeTests
+    {
+        private static ProductProto Product(ProductProto.ID id) => Get<ProductProto>(id);
+
+        [Fact]
+        public void StartRegistersEveryDataClassAndAppliesEveryPatch()
+        {
+            Assert.NotNull(Get<Proto>(ContractsData_LastId));
+            MethodBase[] targets = {
+                AccessTools.Method(typeof(AssetsDb), nameof(AssetsDb.TryGetSharedPrefab)),
+                AccessTools.Method(typeof(Mafi.Unity.UiToolkit.Library.TabContainer), "AddTab"),
+                AccessTools.PropertyGetter(typeof(Machine), nameof(Machine.ComputingRequired)),
+                AccessTools.Method(typeof(FuelStation), nameof(FuelStation.SimUpdate)),
+                AccessTools.Method(typeof(FuelStation), "OnDestroy"),
+                AccessTools.Method(typeof(EntityMb), "Initialize"),
+                AccessTools.Method(typeof(MachineMbFactory), "Create"),
+                AccessTools.Method(typeof(LayoutEntityModelFactory), "Create"),
+                AccessTools.Method(typeof(Farm), "onNewDay"),
+                AccessTools.Method(typeof(Settlement), "initNeeds"),
+                AccessTools.Method(typeof(Proto), nameof(Proto.SetUnlockedState)),
+            };
+            Assert.All(targets, m => Assert.Contains(RecipesPPMod.HARMONY_ID, Harmony.GetPatchInfo(m).Owners));
+            Assert.Equal(2, Harmony.GetPatchInfo(targets[5]).Postfixes.Count);
+        }
+
+        private static readonly Proto.ID ContractsData_LastId = new Proto.ID("Contract_Product_Battery18650Empty_For_Product_Hydrogen");
+
+        [Fact]
+        public void BatteryPlantNeedsNoComputingWhileCharging()
+        {
+            var proto = Get<MachineProto>(BatteryData.BatteryPlantId);
+            var charging = new Machine(NextId(), proto);
+            charging.ReceiveAsMuchAsFromPort(Product(BatteryData.EmptyBatteryId).WithQuantity(6), new IoPortToken('E'));
+            charging.SimUpdate();
+            var assembling = new Machine(NextId(), proto);
+            assembling.ReceiveAsMuchAsFromPort(Product(LithiumData.RefinedLithiumId).WithQuantity(4), new IoPortToken('A'));
+            assembling.ReceiveAsMuchAsFromPort(Product(Mafi.Base.Ids.Products.Steel).WithQuantity(2), new IoPortToken('B'));
+            assembling.ReceiveAsMuchAsFromPort(Product(Mafi.Base.Ids.Products.Electronics2).WithQuantity(2), new IoPortToken('C'));
+            assembling.SimUpdate();
+
+            Assert.Equal(BatteryData.BatteryChargeRecipeId, charging.LastRecipeInProgress.Value.Id);
+            Assert.Equal(Computing.Zero, ((IComputingConsumingEntity)charging).ComputingRequired);
+            Assert.Equal(Computing.FromTFlops(8), ((IComputingConsumingEntity)assembling).ComputingRequired);
+        }
+
+        [Fact]
+        public void BatteryFuelTabReadsBattery()
+        {
+            var window = new VehiclesWindow(Db.All<DrivingEntityProto>());
+            Assert.Equal(new[] { "Diesel", "Battery" }, window.FuelTabs.Tabs.Select(t => t.Title.Value));
+            Assert.Equal(BatteryData.BATTERY_ICON_KEY, window.FuelTabs.Tabs[1].IconAssetPath);
+        }
+
+        [Fact]
+        public void BatteryCellModelIsBuiltFromTheEmbeddedGlb()
+        {
+            var cell = Get<CountableProductProto>(BatteryData.ChargedBatteryId);
+            Assert.True(Assets.TryGetSharedPrefab(cell.Graphics.PrefabPath, out GameObject model, false));
+            Assert.False(model.activeSelf);
+            Mesh mesh = model.GetComponent<MeshFilter>().sharedMesh;
+            // The placeholder triangle spans 1 x 1: scaled to 1.2 and resting on the ground.
+            Assert.Equal(1.2f, mesh.vertices.Max(v => v.x) - mesh.vertices.Min(v => v.x), 3);
+            Assert.Equal(0f, mesh.vertices.Min(v => v.y), 3);
+            Assert.Equal(3, mesh.triangles.Length);
+            var palette = (Texture2D)model.GetComponent<MeshRenderer>().sharedMaterial.mainTexture;
+            Assert.Equal((1, Color.white), (palette.width, palette.GetPixels()[0]));
+            Assert.False(Assets.TryGetSharedPrefab("Assets/Missing.prefab", out _, false));
+        }
+
+        [Fact]
+        public void EvaporationPondTakesTheGlbMaterialsExceptOnItsPile()
+        {
+            var own = new Material(Shader.Find("Standard")) { name = "Pond" };
+            var pile = new Material(Shader.Find("Standard")) { name = "PileMat" };
+            RegisterPrefab("Assets/Base/Machines/Water/EvaporationPond.prefab", ("Pile", pile), ("Pool", own));
+            var factory = new MachineMbFactory(new LayoutEntityModelFactory(Assets));
+
+            var view = factory.Create(new Machine(NextId(), Get<MachineProto>(LithiumEvaporationData.LithiumEvaporationId)));
+            MeshRenderer[] renderers = view.GetComponentsInChildren<MeshRenderer>();
+            Assert.Equal(new[] { "PileMat", "GLB_Mat_0" }, renderers.Select(r => r.sharedMaterial.name));
+
+            RegisterPrefab("Assets/Base/Machines/Shredder.prefab", ("Body", own));
+            var other = factory.Create(new Machine(NextId(), Get<MachineProto>(Mafi.Base.Ids.Machines.Shredder)));
+            Assert.Equal("Pond", other.GetComponentInChildren().sharedMaterial.name);
+        }
+    }
+
+    internal static class ComponentExtensions
+    {
+        public static MeshRenderer GetComponentInChildren(this UnityEngine.Component component) => component.GetComponentsInChildren<MeshRenderer>().Single();
+    }
+}
