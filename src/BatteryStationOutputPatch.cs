@@ -121,11 +121,9 @@ namespace RecipesPP {
                     if (available.IsNotPositive) break;
                     IoPortData portData = new IoPortData(p);
                     Quantity sent = portData.SendAsMuchAs(buffer.Product.WithQuantity(available));
-                    Quantity leftover = available - sent;
-                    // The buffer is reduced by available minus sent, the amount the port did not
-                    // take, not by the amount sent. The same arithmetic decides how much the next
-                    // port is offered.
-                    if (leftover.IsPositive) buffer.RemoveExactly(leftover);
+                    // The buffer loses what the port took, so the next port is offered what
+                    // remains.
+                    if (sent.IsPositive) buffer.RemoveExactly(sent);
                 }
             } catch (Exception) { }
         }

@@ -77,6 +77,44 @@ namespace RecipesPP.Tests
             Assert.Equal(Computing.FromTFlops(8), ((IComputingConsumingEntity)assembling).ComputingRequired);
         }
 
+        /// <summary>A battery station holding the given charged cells, after its first update, with plants on X and Y.</summary>
+        private static (FuelStation, Machine, Machine) StationWithPlants(int storedCells)
+        {
+            var station = new FuelStation(NextId(), Get<FuelStationProto>(BatteryVehiclesData.BatteryStationId));
+            var first = new Machine(NextId(), Get<MachineProto>(BatteryData.BatteryPlantId));
+            var second = new Machine(NextId(), Get<MachineProto>(BatteryData.BatteryPlantId));
+            station.GetPort('X').Connect(first.GetPort('E'));
+            station.GetPort('Y').Connect(second.GetPort('E'));
+            station.ReceiveAsMuchAsFromPort(Product(BatteryData.ChargedBatteryId).WithQuantity(storedCells), new IoPortToken('A'));
+            station.SimUpdate();
+            return (station, first, second);
+        }
+
+        private static void Refuel(FuelStation station)
+        {
+            station.RequestRefuel(new Truck(NextId(), Get<TruckProto>(BatteryVehiclesData.TruckT2BatteryId)));
+            station.SimUpdate();
+        }
+
+        [Fact]
+        public void BatteryStationReturnsEmptyCellsThroughItsOutputPortsOnce()
+        {
+            ProductProto empty = Product(BatteryData.EmptyBatteryId);
+            // A truck draws 10 cells: 6 come back, and the first plant takes them all.
+            (FuelStation station, Machine first, Machine second) = StationWithPlants(10);
+            Refuel(station);
+            Assert.Equal(6, first.GetInputQuantity(empty).Value);
+            station.SimUpdate();
+            Assert.Equal((6, 0), (first.GetInputQuantity(empty).Value, second.GetInputQuantity(empty).Value));
+
+            // 30 cells drawn give 18 back: the first plant holds 12 at most, the rest goes to the second.
+            (station, first, second) = StationWithPlants(40);
+            Refuel(station);
+            station.SimUpdate();
+            Assert.Equal((12, 6), (first.GetInputQuantity(empty).Value, second.GetInputQuantity(empty).Value));
+
+        }
+
         [Fact]
         public void BatteryFuelTabReadsBattery()
         {
