@@ -39,7 +39,7 @@ namespace RecipesPP.Tests
         [Fact]
         public void StartRegistersEveryDataClassAndAppliesEveryPatch()
         {
-            Assert.NotNull(Get<Proto>(ContractsData_LastId));
+            Assert.NotNull(Get<Proto>(LastContractId));
             MethodBase[] targets = {
                 AccessTools.Method(typeof(AssetsDb), nameof(AssetsDb.TryGetSharedPrefab)),
                 AccessTools.Method(typeof(Mafi.Unity.UiToolkit.Library.TabContainer), "AddTab"),
@@ -57,7 +57,7 @@ namespace RecipesPP.Tests
             Assert.Equal(2, Harmony.GetPatchInfo(targets[5]).Postfixes.Count);
         }
 
-        private static readonly Proto.ID ContractsData_LastId = new Proto.ID("Contract_Product_Battery18650Empty_For_Product_Hydrogen");
+        private static readonly Proto.ID LastContractId = new Proto.ID("Contract_Product_Battery18650Empty_For_Product_Hydrogen");
 
         [Fact]
         public void BatteryPlantNeedsNoComputingWhileCharging()
@@ -112,7 +112,6 @@ namespace RecipesPP.Tests
             Refuel(station);
             station.SimUpdate();
             Assert.Equal((12, 6), (first.GetInputQuantity(empty).Value, second.GetInputQuantity(empty).Value));
-
         }
 
         [Fact]
@@ -153,12 +152,57 @@ namespace RecipesPP.Tests
 
             RegisterPrefab("Assets/Base/Machines/Shredder.prefab", ("Body", own));
             var other = factory.Create(new Machine(NextId(), Get<MachineProto>(Mafi.Base.Ids.Machines.Shredder)));
-            Assert.Equal("Pond", other.GetComponentInChildren().sharedMaterial.name);
+            Assert.Equal("Pond", other.GetComponentsInChildren<MeshRenderer>().Single().sharedMaterial.name);
         }
-    }
+        [Fact]
+        public void SettlementsTakeFoodsRegisteredAfterThemIntoTheirOwnCategories()
+        {
+            var settlementProto = Get<SettlementProto>(new Proto.ID("Settlement"));
+            var carbs = Get<FoodCategoryProto>(new Proto.ID("FoodCategory_Carbs"));
+            ProductProto Food(string name, FoodCategoryProto category)
+            {
+                var id = new ProductProto.ID("Product_Test" + name);
+                var product = Db.Add(new FluidProductProto(id, Proto.CreateStr(id, name), new ColorRgba(0, 255), null));
+                Db.Add(new FoodProto(new Proto.ID("Food_Test" + name), Proto.CreateStr(id, name), product, category));
+                return product;
+            }
+            ProductProto soup = Food("Soup", carbs);
+            Food("Candy", Db.Add(new FoodCategoryProto(new Proto.ID("FoodCategory_TestSweets"), Proto.CreateStr(new Proto.ID("FoodCategory_TestSweets"), "Sweets"))));
 
-    internal static class ComponentExtensions
-    {
-        public static MeshRenderer GetComponentInChildren(this UnityEngine.Component component) => component.GetComponentsInChildren<MeshRenderer>().Single();
+            var settlement = new Settlement(NextId(), settlementProto);
+            Settlement.FoodCategoryData carbsData = settlement.FoodCategories.Single(c => c.Prototype == carbs);
+            Assert.Equal(new[] { "Product_Potato", soup.Id.Value }, carbsData.FoodTypes.Select(f => f.Food.Product.Id.Value));
+            Assert.Same(carbsData, carbsData.FoodTypes[1].Category);
+            Assert.Equal(2, settlement.FoodCategories.Length);
+            // Candy's category is not among the settlement's, so it is left out.
+            Assert.Equal(3, settlement.FoodCategories.Sum(c => c.FoodTypes.Length));
+        }
+
+        [Fact]
+        public void SupportedTrucksRowWrapsWithOnePostfixPerSharedId()
+        {
+            SupportedTrucksWrapPatch.Apply();
+            var info = Harmony.GetPatchInfo(AccessTools.Method(typeof(ProtoPopup), nameof(ProtoPopup.SetSupportedTrucks)));
+            Assert.Single(info.Postfixes);
+            var popup = new ProtoPopup();
+            popup.SetSupportedTrucks(Db.All<TruckProto>());
+            var row = (Row)popup.Children[0];
+            Assert.True(row.IsWrapping);
+            Assert.Equal(Db.All<TruckProto>().Count(), row.Children.Count);
+        }
+
+        [Fact]
+        public void BatteryVehicleGroupStaysLockedWhenItsResearchUnlocksTheVehicles()
+        {
+            var group = Get<VehicleGroupProto>(BatteryVehiclesData.BatteryGroupId);
+            new ResearchManager(Db).FinishResearch(Get<ResearchNodeProto>(BatteryVehiclesData.BatteryVehiclesResearchId));
+            Assert.All(group.Vehicles, v => Assert.True(v.IsUnlocked));
+            Assert.True(Get<Proto>(BatteryVehiclesData.BatteryStationId).IsUnlocked);
+            Assert.False(group.IsUnlocked);
+            // Other protos still unlock through the same setter.
+            var other = Db.Add(new VehicleGroupProto(new Proto.ID("TestGroup"), Proto.CreateStr(new Proto.ID("TestGroup"), "Test"), group.Vehicles));
+            other.SetUnlockedState(true);
+            Assert.True(other.IsUnlocked);
+        }
     }
 }

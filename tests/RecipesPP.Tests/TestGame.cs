@@ -28,6 +28,8 @@ namespace RecipesPP.Tests
 
         static TestGame()
         {
+            // The settings folder must exist: for a missing one the runtime gives no path at all.
+            Directory.CreateDirectory(ConfigHome);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
             var registrator = new ProtoRegistrator(Db);
             new BaseMod().RegisterPrototypes(registrator);
