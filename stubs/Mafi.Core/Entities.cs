@@ -46,7 +46,6 @@ namespace Mafi.Core.Entities
     {
         public EntityId Id { get; }
         public EntityProto Prototype { get; }
-        public bool IsDestroyed { get; private set; }
 
         protected Entity(EntityId id, EntityProto prototype)
         {
@@ -57,7 +56,6 @@ namespace Mafi.Core.Entities
         /// <summary>Removes the entity from the game.</summary>
         public void Destroy()
         {
-            IsDestroyed = true;
             OnDestroy();
         }
 

@@ -157,14 +157,6 @@ namespace UnityEngine
             set { SetParent(value, true); }
         }
 
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index)
-        {
-            if (index < 0 || index >= children.Count) throw new ArgumentOutOfRangeException(nameof(index), "Transform child out of bounds");
-            return children[index];
-        }
-
         public Matrix4x4 localToWorldMatrix =>
             (_parent is null ? Matrix4x4.identity : _parent.localToWorldMatrix) * Matrix4x4.Scale(localScale);
 

@@ -99,12 +99,6 @@ namespace UnityEngine
             _colors[name] = value;
         }
 
-        public float GetFloat(string name)
-        {
-            if (_floats.TryGetValue(name, out var f)) return f;
-            return ShaderDefault(name) is float d ? d : 0f;
-        }
-
         public void SetFloat(string name, float value)
         {
             _floats[name] = value;
@@ -116,7 +110,7 @@ namespace UnityEngine
             _floats[name] = value;
         }
 
-        public Texture GetTexture(string name)
+        Texture GetTexture(string name)
         {
             return _textures.TryGetValue(name, out var t) ? t : null;
         }
@@ -134,11 +128,6 @@ namespace UnityEngine
         public void DisableKeyword(string keyword)
         {
             _keywords.Remove(keyword);
-        }
-
-        public bool IsKeywordEnabled(string keyword)
-        {
-            return _keywords.Contains(keyword);
         }
     }
 }

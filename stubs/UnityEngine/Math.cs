@@ -178,18 +178,6 @@ namespace UnityEngine
         }
     }
 
-    public struct Bounds
-    {
-        public Vector3 min { get; }
-        public Vector3 max { get; }
-
-        internal Bounds(Vector3 min, Vector3 max)
-        {
-            this.min = min;
-            this.max = max;
-        }
-    }
-
     public struct Rect
     {
         public float x { get; set; }
@@ -237,7 +225,6 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
         public static bool operator ==(Color lhs, Color rhs) => lhs.Equals(rhs);
         public static bool operator !=(Color lhs, Color rhs) => !lhs.Equals(rhs);
-        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
     }
 
     public static class Mathf

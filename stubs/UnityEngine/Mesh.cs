@@ -30,7 +30,8 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public int subMeshCount { get; private set; }
-        public Bounds bounds { get; private set; }
+        // The corners of the box around the vertices, from RecalculateBounds.
+        Vector3 _boundsMin, _boundsMax;
 
         static void Reject(string message)
         {
@@ -116,7 +117,7 @@ namespace UnityEngine
         {
             if (_vertices.Length == 0)
             {
-                bounds = new Bounds(Vector3.zero, Vector3.zero);
+                _boundsMin = _boundsMax = Vector3.zero;
                 return;
             }
             Vector3 min = _vertices[0], max = _vertices[0];
@@ -125,7 +126,8 @@ namespace UnityEngine
                 min = Vector3.Min(min, v);
                 max = Vector3.Max(max, v);
             }
-            bounds = new Bounds(min, max);
+            _boundsMin = min;
+            _boundsMax = max;
         }
 
         // Each vertex gets the normalised sum of its triangles' area-weighted face normals
