@@ -93,17 +93,18 @@ namespace Mafi.Base
             db.Add(new IoPortShapeProto(new Proto.ID("LooseMaterialConveyor"), Proto.CreateStr(new Proto.ID("LooseMaterialConveyor"), "Loose conveyor"), '~'));
             db.Add(new IoPortShapeProto(new Proto.ID("Pipe"), Proto.CreateStr(new Proto.ID("Pipe"), "Pipe"), '@'));
 
-            var P = new { Food = new ProductProto.ID("Product_Potato"), Veg = new ProductProto.ID("Product_Vegetables") };
+            var potatoId = new ProductProto.ID("Product_Potato");
+            var vegetablesId = new ProductProto.ID("Product_Vegetables");
             foreach (ProductProto.ID id in new[] { Ids.Products.ConstructionParts, Ids.Products.ConstructionParts2, Ids.Products.ConstructionParts3,
                 Ids.Products.MaintenanceT2, Ids.Products.Steel, Ids.Products.Electronics2, Ids.Products.Iron, Ids.Products.Copper,
-                Ids.Products.Aluminum, Ids.Products.Gold, Ids.Products.Glass, P.Veg })
+                Ids.Products.Aluminum, Ids.Products.Gold, Ids.Products.Glass, vegetablesId })
             {
                 db.Add(new CountableProductProto(id, Proto.CreateStr(id, id.Value.Replace("Product_", "")),
                     new CountableProductProto.Gfx("Assets/Base/Products/Countable/" + id.Value + ".prefab", Option<string>.None,
                         CountableProductStackingMode.Auto), new Quantity(1), true));
             }
             foreach (ProductProto.ID id in new[] { Ids.Products.IronScrap, Ids.Products.CopperScrap, Ids.Products.AluminumScrap,
-                Ids.Products.GoldScrap, Ids.Products.BrokenGlass, Ids.Products.Sulfur, P.Food })
+                Ids.Products.GoldScrap, Ids.Products.BrokenGlass, Ids.Products.Sulfur, potatoId })
             {
                 db.Add(new LooseProductProto(id, Proto.CreateStr(id, id.Value.Replace("Product_", "")), true, true,
                     new LooseProductProto.Gfx("Assets/Base/Products/Loose/" + id.Value + ".mat", new ColorRgba(0x808080, 255), PILE_SMOOTH,
@@ -156,14 +157,14 @@ namespace Mafi.Base
             db.Add(new FarmProto(fieldId, Proto.CreateStr(fieldId, "Farm"), new EntityLayout(db, "[1][1][1]>~X", "[1][1][1]   "),
                 Costs.Build.CP(20).Build(), "Assets/Base/Buildings/Farm.prefab", false));
             var cropId = new Proto.ID("Crop_Potato");
-            db.Add(new CropProto(cropId, Proto.CreateStr(cropId, "Potato"), db.GetOrThrow<ProductProto>(P.Food).WithQuantity(100), 10));
+            db.Add(new CropProto(cropId, Proto.CreateStr(cropId, "Potato"), db.GetOrThrow<ProductProto>(potatoId).WithQuantity(100), 10));
 
             var carbs = db.Add(new FoodCategoryProto(new Proto.ID("FoodCategory_Carbs"), Proto.CreateStr(new Proto.ID("FoodCategory_Carbs"), "Carbs")));
             var vitamins = db.Add(new FoodCategoryProto(new Proto.ID("FoodCategory_Vitamins"), Proto.CreateStr(new Proto.ID("FoodCategory_Vitamins"), "Vitamins")));
             FoodProto potato = db.Add(new FoodProto(new Proto.ID("Food_Potato"), Proto.CreateStr(new Proto.ID("Food_Potato"), "Potato"),
-                db.GetOrThrow<ProductProto>(P.Food), carbs));
+                db.GetOrThrow<ProductProto>(potatoId), carbs));
             FoodProto vegetables = db.Add(new FoodProto(new Proto.ID("Food_Vegetables"), Proto.CreateStr(new Proto.ID("Food_Vegetables"), "Vegetables"),
-                db.GetOrThrow<ProductProto>(P.Veg), vitamins));
+                db.GetOrThrow<ProductProto>(vegetablesId), vitamins));
             var settlementId = new EntityProto.ID("Settlement");
             db.Add(new SettlementProto(settlementId, Proto.CreateStr(settlementId, "Settlement"), Costs.Build.Build(),
                 "Assets/Base/Buildings/Settlement.prefab", ImmutableArray.Create(potato, vegetables)));

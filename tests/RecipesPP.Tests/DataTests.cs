@@ -52,7 +52,7 @@ namespace RecipesPP.Tests
             Assert.Equal((8, (Ids.Products.MaintenanceT2, 12)), (plant.Costs.Workers, plant.Costs.Maintenance));
             Assert.Equal(new[] { BradelinCategoryHelper.MachinesSubId }, plant.Categories.ToArray());
             Assert.Equal("ABCEGHIDF", new string(plant.InputPorts.Select(p => p.Spec.Name).ToArray()));
-            Assert.Equal(plant.Recipes.ToArray(), new[] { Get<RecipeProto>(BatteryData.BatteryAssembleRecipeId), Get<RecipeProto>(BatteryData.BatteryChargeRecipeId) });
+            Assert.Equal(new[] { Get<RecipeProto>(BatteryData.BatteryAssembleRecipeId), Get<RecipeProto>(BatteryData.BatteryChargeRecipeId) }, plant.Recipes.ToArray());
 
             var assemble = Get<RecipeProto>(BatteryData.BatteryAssembleRecipeId);
             Assert.Equal("4xProduct_RefinedLithium@A 2xProduct_Steel@B 2xProduct_Electronics2@C", Inputs(assemble));

@@ -43,9 +43,9 @@ namespace RecipesPP.Tests
             }
         }
 
-        private static Farm Farm(FarmProto proto, EntityId? id = null)
+        private static Farm Farm(FarmProto proto)
         {
-            var farm = new Farm(id ?? NextId(), proto, TestGame.Calendar);
+            var farm = new Farm(NextId(), proto, TestGame.Calendar);
             farm.PlantCrop(Potato);
             return farm;
         }
