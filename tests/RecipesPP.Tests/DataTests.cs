@@ -5,6 +5,7 @@ using Mafi.Core.Buildings.FuelStations;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Recipes;
+using Mafi.Core.Ports.Io;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Research;
@@ -102,13 +103,26 @@ namespace RecipesPP.Tests
         }
 
         [Fact]
-        public void LithiumEvaporationMachineIsUnlockedByItsResearchAndNoOtherIdContainsIt()
+        public void LithiumEvaporationPondRefinesRawLithiumWithBrineIsUnlockedByItsResearchAndNoOtherIdContainsIt()
         {
             var pond = Get<MachineProto>(LithiumEvaporationData.LithiumEvaporationId);
             Assert.Equal(BradelinCategoryHelper.MachinesSubId, Assert.Single(pond.Categories));
+            Assert.Equal("A~ X~ B@", string.Join(" ", pond.Layout.Ports.Select(p => $"{p.Spec.Name}{p.Spec.Shape.LayoutChar}")));
             var research = Get<ResearchNodeProto>(LithiumEvaporationData.LithiumResearchId);
-            Assert.Equal(new Proto.ID[] { pond.Id }, research.Units.ToArray());
+            Assert.Equal(new Proto.ID[] { pond.Id, LithiumEvaporationData.LithiumRefiningRecipeId }, research.Units.ToArray());
             Assert.Single(Db.All<Proto>(), p => p.Id.Value.Contains(LithiumEvaporationData.LithiumEvaporationId.Value));
+
+            ProductProto brine = Get<ProductProto>(Ids.Products.Brine);
+            var machine = new Machine(NextId(), pond);
+            machine.ReceiveAsMuchAsFromPort(Get<ProductProto>(LithiumData.LithiumId).WithQuantity(4), new IoPortToken('A'));
+            machine.ReceiveAsMuchAsFromPort(brine.WithQuantity(8), new IoPortToken('B'));
+            for (int tick = 0; tick <= Get<RecipeProto>(LithiumEvaporationData.LithiumRefiningRecipeId).Duration.Ticks; tick++) machine.SimUpdate();
+            Assert.Equal((4, false), (machine.GetOutputQuantity(Get<ProductProto>(LithiumData.RefinedLithiumId)).Value, machine.IsWorking));
+
+            var brineOnly = new Machine(NextId(), pond);
+            brineOnly.ReceiveAsMuchAsFromPort(brine.WithQuantity(8), new IoPortToken('B'));
+            brineOnly.SimUpdate();
+            Assert.False(brineOnly.IsWorking);
         }
 
         [Fact]
