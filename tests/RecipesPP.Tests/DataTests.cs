@@ -43,6 +43,9 @@ namespace RecipesPP.Tests
         {
             var empty = Get<CountableProductProto>(BatteryData.EmptyBatteryId);
             Assert.Equal("18650 Battery (Empty)", empty.Strings.Name);
+            Assert.Equal(("A depleted 18650 lithium cell. Charge it in the Battery Plant to store energy, then run trucks on it.",
+                "A charged 18650 lithium cell holding stored energy. Used as clean fuel for battery trucks."),
+                (empty.Strings.DescShort, Get<CountableProductProto>(BatteryData.ChargedBatteryId).Strings.DescShort));
             Assert.Equal(("RecipesPP/BatteryCellModel", BatteryData.BATTERY_ICON_KEY, 1), (empty.Graphics.PrefabPath, empty.IconPath, empty.MaxQuantityPerTransportedProduct.Value));
 
             var plant = Get<MachineProto>(BatteryData.BatteryPlantId);
