@@ -19,7 +19,7 @@ namespace RecipesPP
             { LiquifiedCoalData.LiquidCoalGeneratorId.Value, typeof(LiquidCoalGeneratorTinter) },
             { SyntheticDieselData.SyntGeneratorId.Value, typeof(SyntGeneratorTinter) },
             { SyntheticDieselData.SyntStationId.Value, typeof(SyntStationTinter) },
-            { BatteryVehiclesData.HeavyTankerBatteryId.Value, typeof(HeavyTankerSScaler) },
+            { SyntheticDieselData.HeavyTankerSyntheticId.Value, typeof(HeavyTankerSScaler) },
         };
 
         public static void Apply(Harmony harmony)

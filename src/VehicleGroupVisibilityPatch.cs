@@ -20,12 +20,12 @@ public static class VehicleGroupVisibilityPatch
     private static string s_batteryGroupId;
 
     /// <summary>
-    /// Takes the battery group's id and patches the proto lock-state setter with
-    /// SetUnlockedStatePrefix. The project has no synthetic vehicle group, so s_syntGroupId stays
-    /// null.
+    /// Takes the synthetic and battery groups' ids and patches the proto lock-state setter with
+    /// SetUnlockedStatePrefix.
     /// </summary>
     public static void Apply(Harmony harmony)
     {
+        s_syntGroupId = SyntheticDieselData.SyntGroupId.Value;
         s_batteryGroupId = BatteryVehiclesData.BatteryGroupId.Value;
         harmony.Patch(AccessTools.Method(typeof(Proto), nameof(Proto.SetUnlockedState)),
             prefix: new HarmonyMethod(typeof(VehicleGroupVisibilityPatch), nameof(SetUnlockedStatePrefix)));

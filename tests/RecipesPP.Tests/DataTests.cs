@@ -138,7 +138,7 @@ namespace RecipesPP.Tests
         }
 
         [Fact]
-        public void SyntheticDieselAndLiquifiedCoalRegisterFluidsMachinesAndTheSyntStation()
+        public void SyntheticDieselAndLiquifiedCoalRegisterFluidsMachinesTheSyntStationAndTheHeavyTankerS()
         {
             Assert.IsType<FluidProductProto>(Get<ProductProto>(SyntheticDieselData.SyntheticDieselId));
             Assert.IsType<FluidProductProto>(Get<ProductProto>(LiquifiedCoalData.LiquifiedCoalId));
@@ -147,6 +147,12 @@ namespace RecipesPP.Tests
             var station = Get<FuelStationProto>(SyntheticDieselData.SyntStationId);
             Assert.Equal(SyntheticDieselData.SyntheticDieselId, station.FuelProduct.Id);
             Assert.Equal(Get<FuelStationProto>(new Mafi.Core.Entities.Static.StaticEntityProto.ID("FuelStation")).PrefabPath, station.PrefabPath);
+
+            var tanker = Get<TruckProto>(SyntheticDieselData.HeavyTankerSyntheticId);
+            FuelTankProto baseTank = Get<TruckProto>(new DynamicEntityProto.ID("TruckT3Fluid")).FuelTankProto.Value;
+            FuelTankProto tank = tanker.FuelTankProto.Value;
+            Assert.Equal((SyntheticDieselData.SyntheticDieselId, baseTank.Capacity, baseTank.Duration), (tank.Product.Id, tank.Capacity, tank.Duration));
+            Assert.Same(tanker, Assert.Single(Get<VehicleGroupProto>(SyntheticDieselData.SyntGroupId).Vehicles));
         }
 
         [Fact]

@@ -118,7 +118,7 @@ namespace RecipesPP.Tests
         public void BatteryFuelTabReadsBattery()
         {
             var window = new VehiclesWindow(Db.All<DrivingEntityProto>());
-            Assert.Equal(new[] { "Diesel", "Battery" }, window.FuelTabs.Tabs.Select(t => t.Title.Value));
+            Assert.Equal(new[] { "Diesel", "Battery", "Synthetic Diesel" }, window.FuelTabs.Tabs.Select(t => t.Title.Value));
             Assert.Equal(BatteryData.BATTERY_ICON_KEY, window.FuelTabs.Tabs[1].IconAssetPath);
         }
 
@@ -192,13 +192,16 @@ namespace RecipesPP.Tests
         }
 
         [Fact]
-        public void BatteryVehicleGroupStaysLockedWhenItsResearchUnlocksTheVehicles()
+        public void BatteryAndSyntheticVehicleGroupsStayLockedWhenAskedToUnlock()
         {
             var group = Get<VehicleGroupProto>(BatteryVehiclesData.BatteryGroupId);
             new ResearchManager(Db).FinishResearch(Get<ResearchNodeProto>(BatteryVehiclesData.BatteryVehiclesResearchId));
             Assert.All(group.Vehicles, v => Assert.True(v.IsUnlocked));
             Assert.True(Get<Proto>(BatteryVehiclesData.BatteryStationId).IsUnlocked);
             Assert.False(group.IsUnlocked);
+            var synt = Get<VehicleGroupProto>(SyntheticDieselData.SyntGroupId);
+            synt.SetUnlockedState(true);
+            Assert.False(synt.IsUnlocked);
             // Other protos still unlock through the same setter.
             var other = Db.Add(new VehicleGroupProto(new Proto.ID("TestGroup"), Proto.CreateStr(new Proto.ID("TestGroup"), "Test"), group.Vehicles));
             other.SetUnlockedState(true);

@@ -54,7 +54,7 @@ namespace RecipesPP.Tests
         }
 
         [Fact]
-        public void SyntheticAndCoalViewsAreTintedAndTheHeavyTankerScaled()
+        public void SyntheticAndCoalViewsAreTintedAndTheHeavyTankerSScaled()
         {
             var red = new Color(0.8f, 0.2f, 0.1f);
             RegisterPrefab("Assets/Base/Machines/Oil/Distillation.prefab", ("Body", Colored(red)));
@@ -67,7 +67,8 @@ namespace RecipesPP.Tests
                 Entities.Create(new FuelStation(NextId(), Get<FuelStationProto>(SyntheticDieselData.SyntStationId))),
             };
             EntityMb dieselStation = Entities.Create(new FuelStation(NextId(), Get<FuelStationProto>(new StaticEntityProto.ID("FuelStation"))));
-            EntityMb tanker = Entities.Create(new Truck(NextId(), Get<TruckProto>(BatteryVehiclesData.HeavyTankerBatteryId)));
+            EntityMb tanker = Entities.Create(new Truck(NextId(), Get<TruckProto>(SyntheticDieselData.HeavyTankerSyntheticId)));
+            EntityMb batteryTanker = Entities.Create(new Truck(NextId(), Get<TruckProto>(BatteryVehiclesData.HeavyTankerBatteryId)));
             EntityMb fluidTruck = Entities.Create(new Truck(NextId(), Get<TruckProto>(new DynamicEntityProto.ID("TruckT3Fluid"))));
 
             EngineLoop.RunFrame();
@@ -77,7 +78,7 @@ namespace RecipesPP.Tests
             Assert.Equal(new Color(0.17f, 0.63f, 0.23f, 1f), colors[3]);
             Assert.True(colors[0].r > colors[0].g && colors[0] != red, "rust turns a deeper red");
             Assert.Equal(red, dieselStation.GetComponentsInChildren<MeshRenderer>()[0].materials[0].color);
-            Assert.Equal(new[] { 0.75f, 1f }, new[] { tanker, fluidTruck }.Select(v => v.transform.localScale.x));
+            Assert.Equal(new[] { 0.75f, 1f, 1f }, new[] { tanker, batteryTanker, fluidTruck }.Select(v => v.transform.localScale.x));
             Assert.Single(views[3].gameObject.GetComponentsInChildren<SyntStationTinter>());
         }
 
