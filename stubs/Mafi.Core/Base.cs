@@ -95,8 +95,7 @@ namespace Mafi.Base
 
             var potatoId = new ProductProto.ID("Product_Potato");
             var vegetablesId = new ProductProto.ID("Product_Vegetables");
-            foreach (ProductProto.ID id in new[] { Ids.Products.ConstructionParts, Ids.Products.ConstructionParts2, Ids.Products.ConstructionParts3,
-                Ids.Products.MaintenanceT2, Ids.Products.Steel, Ids.Products.Electronics2, Ids.Products.Iron, Ids.Products.Copper,
+            foreach (ProductProto.ID id in new[] { Ids.Products.Steel, Ids.Products.Electronics2, Ids.Products.Iron, Ids.Products.Copper,
                 Ids.Products.Aluminum, Ids.Products.Gold, Ids.Products.Glass, vegetablesId })
             {
                 db.Add(new CountableProductProto(id, Proto.CreateStr(id, id.Value.Replace("Product_", "")),

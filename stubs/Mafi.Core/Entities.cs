@@ -14,7 +14,6 @@ namespace Mafi.Core.Entities
 
     public interface IEntity
     {
-        EntityId Id { get; }
         EntityProto Prototype { get; }
     }
 
@@ -51,12 +50,6 @@ namespace Mafi.Core.Entities
         {
             Id = id;
             Prototype = prototype;
-        }
-
-        /// <summary>Removes the entity from the game.</summary>
-        public void Destroy()
-        {
-            OnDestroy();
         }
 
         protected virtual void OnDestroy()
@@ -111,16 +104,7 @@ namespace Mafi.Core.Entities.Animations
 {
     public class AnimationParams
     {
-        public readonly bool IsLooped;
-        public readonly Percent Speed;
-
-        private AnimationParams(bool isLooped, Percent speed)
-        {
-            IsLooped = isLooped;
-            Speed = speed;
-        }
-
-        public static AnimationParams Loop(Percent speed) => new AnimationParams(true, speed);
+        public static AnimationParams Loop(Percent speed) => new AnimationParams();
     }
 }
 

@@ -35,21 +35,14 @@ namespace Mafi.Core.Factory.Machines
         public Electricity ElectricityConsumed { get; }
         public Computing ComputingConsumed { get; }
         public ImmutableArray<Proto.ID> Categories { get; }
-        public AnimationParams AnimationParams { get; }
-        public string MachineSoundPath { get; }
-        public string IconPath { get; }
         public ImmutableArray<RecipeProto> Recipes { get; private set; } = ImmutableArray<RecipeProto>.Empty;
 
         public MachineProto(ID id, Str strings, EntityLayout layout, EntityCostsTpl costs, string prefabPath, Electricity electricityConsumed,
-            Computing computingConsumed, ImmutableArray<Proto.ID> categories, AnimationParams animationParams, string machineSoundPath,
-            string iconPath) : base(id, strings, layout, costs, prefabPath)
+            Computing computingConsumed, ImmutableArray<Proto.ID> categories) : base(id, strings, layout, costs, prefabPath)
         {
             ElectricityConsumed = electricityConsumed;
             ComputingConsumed = computingConsumed;
             Categories = categories;
-            AnimationParams = animationParams;
-            MachineSoundPath = machineSoundPath;
-            IconPath = iconPath;
         }
 
         internal void AddRecipe(RecipeProto recipe)
@@ -82,9 +75,6 @@ namespace Mafi.Core.Factory.Machines
             private ImmutableArray<Proto.ID> m_categories = ImmutableArray<Proto.ID>.Empty;
             private string[] m_layout = new string[0];
             private string m_prefabPath;
-            private AnimationParams m_animationParams;
-            private string m_soundPath;
-            private string m_iconPath;
 
             internal State(ProtosDb protosDb, string name, MachineProto.ID id, string translationComment)
             {
@@ -138,27 +128,23 @@ namespace Mafi.Core.Factory.Machines
 
             public State SetAnimationParams(AnimationParams animationParams)
             {
-                m_animationParams = animationParams;
                 return this;
             }
 
             public State SetMachineSound(string soundPath)
             {
-                m_soundPath = soundPath;
                 return this;
             }
 
             public State SetCustomIconPath(string iconPath)
             {
-                m_iconPath = iconPath;
                 return this;
             }
 
             public MachineProto BuildAndAdd()
             {
                 return m_protosDb.Add(new MachineProto(m_id, Proto.CreateStr(m_id, m_name, m_description, m_translationComment),
-                    new EntityLayout(m_protosDb, m_layout), m_costs, m_prefabPath, m_electricity, m_computing, m_categories,
-                    m_animationParams, m_soundPath, m_iconPath));
+                    new EntityLayout(m_protosDb, m_layout), m_costs, m_prefabPath, m_electricity, m_computing, m_categories));
             }
         }
     }

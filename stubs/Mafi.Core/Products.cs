@@ -41,26 +41,22 @@ namespace Mafi.Core.Products
         {
             public readonly string PrefabPath;
             public readonly Option<string> CustomIconPath;
-            public readonly CountableProductStackingMode PackingMode;
 
             public Gfx(string prefabPath, Option<string> customIconPath, CountableProductStackingMode packingMode)
             {
                 PrefabPath = prefabPath;
                 CustomIconPath = customIconPath;
-                PackingMode = packingMode;
             }
         }
 
         public readonly Gfx Graphics;
         public readonly Quantity MaxQuantityPerTransportedProduct;
-        public readonly bool IsStorable;
 
         public CountableProductProto(ID id, Str strings, Gfx graphics, Quantity maxQuantityPerTransportedProduct, bool isStorable)
             : base(id, strings, graphics.CustomIconPath.ValueOrNull)
         {
             Graphics = graphics;
             MaxQuantityPerTransportedProduct = maxQuantityPerTransportedProduct;
-            IsStorable = isStorable;
         }
     }
 
@@ -72,7 +68,6 @@ namespace Mafi.Core.Products
             public readonly ColorRgba ResourcesVizColor;
             /// <summary>Prefab path of the pile meshes.</summary>
             public readonly string MeshFamily;
-            public readonly ColorRgba? ParticleColor;
             public readonly Option<string> CustomIconPath;
 
             public Gfx(string pileMaterialAssetPath, ColorRgba resourcesVizColor, string meshFamily, ColorRgba? particleColor,
@@ -81,31 +76,25 @@ namespace Mafi.Core.Products
                 PileMaterialAssetPath = pileMaterialAssetPath;
                 ResourcesVizColor = resourcesVizColor;
                 MeshFamily = meshFamily;
-                ParticleColor = particleColor;
                 CustomIconPath = customIconPath;
             }
         }
 
         public readonly Gfx Graphics;
         public readonly bool IsTradable;
-        public readonly bool IsVisibleToPlayer;
 
         public LooseProductProto(ID id, Str strings, bool isTradable, bool isVisibleToPlayer, Gfx gfx)
             : base(id, strings, gfx.CustomIconPath.ValueOrNull)
         {
             Graphics = gfx;
             IsTradable = isTradable;
-            IsVisibleToPlayer = isVisibleToPlayer;
         }
     }
 
     public class FluidProductProto : ProductProto
     {
-        public readonly ColorRgba Color;
-
         public FluidProductProto(ID id, Str strings, ColorRgba color, string iconPath) : base(id, strings, iconPath)
         {
-            Color = color;
         }
     }
 

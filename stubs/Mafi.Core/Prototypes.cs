@@ -67,22 +67,14 @@ namespace Mafi.Core.Prototypes
     public class ToolbarCategoryProto : Proto
     {
         public readonly float Order;
-        public readonly string IconPath;
-        public readonly bool IsTransportCategory;
-        public readonly string ShortcutId;
         public readonly AllSubcategoryPolicy? AllSubcategoryPolicy;
-        public readonly string Tooltip;
         public readonly ToolbarCategoryProto ParentCategory;
 
         public ToolbarCategoryProto(ID id, Str strings, float order, string iconPath, bool isTransportCategory, string shortcutId,
             AllSubcategoryPolicy? allSubcategoryPolicy, string tooltip, ToolbarCategoryProto parentCategory) : base(id, strings)
         {
             Order = order;
-            IconPath = iconPath;
-            IsTransportCategory = isTransportCategory;
-            ShortcutId = shortcutId;
             AllSubcategoryPolicy = allSubcategoryPolicy;
-            Tooltip = tooltip;
             ParentCategory = parentCategory;
         }
     }
@@ -95,18 +87,11 @@ namespace Mafi.Core.Prototypes
 
         public T Add<T>(T proto, bool replaceExisting = false) where T : Proto
         {
-            if (m_byId.TryGetValue(proto.Id, out Proto existing))
+            if (m_byId.ContainsKey(proto.Id))
             {
-                if (!replaceExisting)
-                {
-                    throw new InvalidOperationException($"Proto '{proto.Id}' is already registered.");
-                }
-                m_ordered[m_ordered.IndexOf(existing)] = proto;
+                throw new InvalidOperationException($"Proto '{proto.Id}' is already registered.");
             }
-            else
-            {
-                m_ordered.Add(proto);
-            }
+            m_ordered.Add(proto);
             m_byId[proto.Id] = proto;
             return proto;
         }

@@ -26,16 +26,14 @@ namespace Mafi.Core.Research
         public ImmutableArray<ResearchNodeProto> Parents { get; }
         /// <summary>The protos that finishing this research unlocks.</summary>
         public ImmutableArray<Proto.ID> Units { get; }
-        public ImmutableArray<ProductProto.ID> ProductIcons { get; }
 
         public ResearchNodeProto(ID id, Str strings, int difficulty, Vector2i gridPosition, ImmutableArray<ResearchNodeProto> parents,
-            ImmutableArray<Proto.ID> units, ImmutableArray<ProductProto.ID> productIcons) : base(id, strings)
+            ImmutableArray<Proto.ID> units) : base(id, strings)
         {
             Difficulty = difficulty;
             GridPosition = gridPosition;
             Parents = parents;
             Units = units;
-            ProductIcons = productIcons;
         }
     }
 
@@ -62,7 +60,6 @@ namespace Mafi.Core.Research
             private Vector2i m_gridPosition;
             private readonly List<ResearchNodeProto> m_parents = new List<ResearchNodeProto>();
             private readonly List<Proto.ID> m_units = new List<Proto.ID>();
-            private readonly List<ProductProto.ID> m_icons = new List<ProductProto.ID>();
 
             internal State(ProtosDb protosDb, string name, ResearchNodeProto.ID id, int difficulty, string translationComment)
             {
@@ -101,7 +98,6 @@ namespace Mafi.Core.Research
 
             public State AddProductIcon(ProductProto.ID id)
             {
-                m_icons.Add(id);
                 return this;
             }
 
@@ -115,7 +111,7 @@ namespace Mafi.Core.Research
             public ResearchNodeProto BuildAndAdd()
             {
                 return m_protosDb.Add(new ResearchNodeProto(m_id, Proto.CreateStr(m_id, m_name, m_description, m_translationComment),
-                    m_difficulty, m_gridPosition, m_parents.ToImmutableArray(), m_units.ToImmutableArray(), m_icons.ToImmutableArray()));
+                    m_difficulty, m_gridPosition, m_parents.ToImmutableArray(), m_units.ToImmutableArray()));
             }
         }
     }

@@ -49,8 +49,6 @@ namespace Mafi.Core.Entities.Dynamic
         public Fix32 BrakingConservativness { get; }
         public RelTile1f SteeringAxleOffset { get; }
         public RelTile1f NonSteeringAxleOffset { get; }
-        public Fix32 OffsetSpeedByAngle { get; }
-        public RelTile1f ReverseSpeedOffset { get; }
 
         public DrivingData(RelTile1f maxForwardsSpeed, RelTile1f maxBackwardsSpeed, Percent steeringSpeedMult, RelTile1f acceleration,
             RelTile1f braking, AngleDegrees1f maxSteeringAngle, AngleDegrees1f maxSteeringSpeed, Fix32 brakingConservativness,
@@ -66,23 +64,19 @@ namespace Mafi.Core.Entities.Dynamic
             BrakingConservativness = brakingConservativness;
             SteeringAxleOffset = steeringAxleOffset;
             NonSteeringAxleOffset = nonSteeringAxleOffset;
-            OffsetSpeedByAngle = offsetSpeedByAngle;
-            ReverseSpeedOffset = reverseSpeedOffset;
         }
     }
 
     /// <summary>A vehicle's tank: which product it burns, how much it holds and how long a full tank lasts.</summary>
     public class FuelTankProto
     {
-        public DynamicEntityProto.ID VehicleId { get; }
         public ProductProto Product { get; }
         public Quantity Capacity { get; }
         public Duration Duration { get; }
         public Duration ReserveDuration { get; }
 
-        public FuelTankProto(DynamicEntityProto.ID vehicleId, ProductProto product, Quantity capacity, Duration duration, Duration reserveDuration)
+        public FuelTankProto(ProductProto product, Quantity capacity, Duration duration, Duration reserveDuration)
         {
-            VehicleId = vehicleId;
             Product = product;
             Capacity = capacity;
             Duration = duration;
@@ -99,21 +93,19 @@ namespace Mafi.Core.Entities.Dynamic
             m_protosDb = protosDb;
         }
 
-        public State Start(DynamicEntityProto.ID vehicleId) => new State(m_protosDb, vehicleId);
+        public State Start(DynamicEntityProto.ID vehicleId) => new State(m_protosDb);
 
         public class State
         {
             private readonly ProtosDb m_protosDb;
-            private readonly DynamicEntityProto.ID m_vehicleId;
             private Duration m_reserve;
             private ProductProto m_product;
             private Quantity m_capacity;
             private Duration m_duration;
 
-            internal State(ProtosDb protosDb, DynamicEntityProto.ID vehicleId)
+            internal State(ProtosDb protosDb)
             {
                 m_protosDb = protosDb;
-                m_vehicleId = vehicleId;
             }
 
             public State SetReserve(Duration reserve)
@@ -130,7 +122,7 @@ namespace Mafi.Core.Entities.Dynamic
                 return this;
             }
 
-            public FuelTankProto BuildTank() => new FuelTankProto(m_vehicleId, m_product, m_capacity, m_duration, m_reserve);
+            public FuelTankProto BuildTank() => new FuelTankProto(m_product, m_capacity, m_duration, m_reserve);
         }
     }
 }
@@ -338,8 +330,6 @@ namespace Mafi.Core.Vehicles.Excavators
         public ImmutableArray<string> DumpAnimations { get; }
         public RelTile1f PathFindingParams { get; }
         public ImmutableArray<RelTile1f> DisruptionByDistance { get; }
-        public Duration MineTileDuration { get; }
-        public Option<DrivingEntityProto> NextTier { get; }
         public int VehicleQuotaCost { get; }
         public RelTile1f MaxMiningOceanDepth { get; }
         public readonly Gfx Graphics;
@@ -363,10 +353,8 @@ namespace Mafi.Core.Vehicles.Excavators
             DumpAnimations = dumpAnimations;
             PathFindingParams = pathFindingParams;
             DisruptionByDistance = disruptionByDistance;
-            MineTileDuration = mineTileDuration;
             m_isTruckSupportedFunc = isTruckSupportedFunc;
             Graphics = graphics;
-            NextTier = nextTier;
             VehicleQuotaCost = vehicleQuotaCost;
             MaxMiningOceanDepth = maxMiningOceanDepth;
         }

@@ -46,12 +46,9 @@ namespace Mafi.Unity.Entities
     /// <summary>The view of an entity in the scene.</summary>
     public class EntityMb : MonoBehaviour
     {
-        public IEntity Entity { get; private set; }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void Initialize(IEntity entity)
         {
-            Entity = entity;
         }
     }
 
@@ -91,9 +88,7 @@ namespace Mafi.Unity.Entities.Static
         [MethodImpl(MethodImplOptions.NoInlining)]
         public GameObject Create(LayoutEntityProto proto)
         {
-            GameObject model = m_assetsDb.InstantiatePrefab(proto.PrefabPath);
-            model.name = proto.Id.Value;
-            return model;
+            return m_assetsDb.InstantiatePrefab(proto.PrefabPath);
         }
     }
 

@@ -21,10 +21,7 @@ namespace Mafi.Unity.UiToolkit.Component
 
         public IReadOnlyList<UiComponent> Children => m_children;
         public bool IsVisible { get; private set; } = true;
-        public Mafi.Percent? FlexBasisValue { get; private set; }
-        public bool AlignsItemsStretch { get; private set; }
         public bool IsWrapping { get; private set; }
-        public LocStrFormatted? TooltipText { get; internal set; }
 
         public void Add(UiComponent child)
         {
@@ -43,12 +40,10 @@ namespace Mafi.Unity.UiToolkit.Component
 
         public void FlexBasis(Mafi.Percent basis)
         {
-            FlexBasisValue = basis;
         }
 
         public void AlignItemsStretch()
         {
-            AlignsItemsStretch = true;
         }
 
         public void Wrap(bool wrap)
@@ -148,14 +143,11 @@ namespace Mafi.Unity.UiToolkit.Library
         private Action m_onClick;
 
         public string IconAssetPath { get; }
-        public LocStrFormatted Text { get; }
-        public bool IsToggleable { get; internal set; }
         public bool IsSelected { get; internal set; }
 
         public ButtonIconText(string iconAssetPath, LocStrFormatted text)
         {
             IconAssetPath = iconAssetPath;
-            Text = text;
         }
 
         public ButtonIconText OnClick(Action onClick, bool playClickSound)
@@ -175,7 +167,6 @@ namespace Mafi.Unity.UiToolkit.Library
     {
         public static T Toggleable<T>(this T button, bool isToggleable) where T : ButtonIconText
         {
-            button.IsToggleable = isToggleable;
             return button;
         }
 
@@ -191,7 +182,6 @@ namespace Mafi.Unity.UiToolkit.Library
     {
         public static T Tooltip<T>(this T component, LocStrFormatted text, bool isRichText, bool alignLeft, bool isWide) where T : UiComponent
         {
-            component.TooltipText = text;
             return component;
         }
     }
@@ -201,13 +191,11 @@ namespace Mafi.Unity.UiToolkit.Library
     {
         private Action<int> m_onValueChanged;
 
-        public string ProductIconPath { get; private set; }
         public int Step { get; private set; }
         public Mafi.Quantity Max { get; private set; }
 
         public BufferSlider ProductIcon(string iconPath)
         {
-            ProductIconPath = iconPath;
             return this;
         }
 
@@ -234,21 +222,15 @@ namespace Mafi.Unity.UiToolkit.Library
     /// <summary>A product buffer bar with a target slider.</summary>
     public class BufferWithSlider : UiComponent
     {
-        public bool UpdatesBufferContentsWhenChanged { get; }
-        public bool DisplaysCaption { get; }
-        public LocStrFormatted ProductNameText { get; private set; }
         public int Quantity { get; private set; }
         public int Capacity { get; private set; }
 
         public BufferWithSlider(bool updateBufferContentsWhenChanged, bool displayCaption)
         {
-            UpdatesBufferContentsWhenChanged = updateBufferContentsWhenChanged;
-            DisplaysCaption = displayCaption;
         }
 
         public void ProductName(LocStrFormatted name, string iconPath)
         {
-            ProductNameText = name;
         }
 
         public BufferSlider AddFertilityTargetSlider()

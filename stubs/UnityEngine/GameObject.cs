@@ -10,10 +10,6 @@ namespace UnityEngine
         readonly Transform _transform;
         bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -151,11 +147,7 @@ namespace UnityEngine
 
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent
-        {
-            get { return _parent; }
-            set { SetParent(value, true); }
-        }
+        public Transform parent => _parent;
 
         public Matrix4x4 localToWorldMatrix =>
             (_parent is null ? Matrix4x4.identity : _parent.localToWorldMatrix) * Matrix4x4.Scale(localScale);
@@ -166,33 +158,9 @@ namespace UnityEngine
             {
                 if (ReferenceEquals(t, this)) throw new ArgumentException("A transform cannot be parented under itself or its children.");
             }
-            Vector3 world = WorldScale();
             _parent?.children.Remove(this);
             _parent = parent;
             parent?.children.Add(this);
-            if (worldPositionStays)
-            {
-                // Only scale exists here, so keeping the world transform means keeping the world scale.
-                Vector3 p = parent is null ? Vector3.one : parent.WorldScale();
-                Vector3 old = localScale;
-                localScale = new Vector3(Keep(world.x, p.x, old.x), Keep(world.y, p.y, old.y), Keep(world.z, p.z, old.z));
-            }
-        }
-
-        static float Keep(float world, float parentScale, float old)
-        {
-            return parentScale != 0f ? world / parentScale : old;
-        }
-
-        Vector3 WorldScale()
-        {
-            Vector3 s = localScale;
-            for (var t = _parent; !(t is null); t = t._parent)
-            {
-                Vector3 ps = t.localScale;
-                s = new Vector3(s.x * ps.x, s.y * ps.y, s.z * ps.z);
-            }
-            return s;
         }
     }
 }

@@ -8,27 +8,17 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Shader> s_shaders = new Dictionary<string, Shader>();
 
-        // Declared properties and their defaults: a Color, a float, or null for a texture.
-        internal readonly Dictionary<string, object> properties = new Dictionary<string, object>();
-
         Shader(string name)
         {
             this.name = name;
         }
 
-        // One shader per name; "Standard" declares the usual surface properties.
+        // One shader per name.
         public static Shader Find(string name)
         {
             if (name == null) throw new ArgumentNullException(nameof(name));
             if (s_shaders.TryGetValue(name, out var shader) && !shader.destroyed) return shader;
             shader = new Shader(name);
-            if (name == "Standard")
-            {
-                shader.properties["_Color"] = Color.white;
-                shader.properties["_MainTex"] = null;
-                shader.properties["_Metallic"] = 0f;
-                shader.properties["_Glossiness"] = 0.5f;
-            }
             s_shaders[name] = shader;
             return shader;
         }
@@ -77,21 +67,15 @@ namespace UnityEngine
             set { SetTexture("_MainTex", value); }
         }
 
+        // A property exists once it has been set.
         public bool HasProperty(string name)
         {
-            return (!(shader is null) && shader.properties.ContainsKey(name))
-                || _colors.ContainsKey(name) || _floats.ContainsKey(name) || _textures.ContainsKey(name);
-        }
-
-        object ShaderDefault(string name)
-        {
-            return !(shader is null) && shader.properties.TryGetValue(name, out var v) ? v : null;
+            return _colors.ContainsKey(name) || _floats.ContainsKey(name) || _textures.ContainsKey(name);
         }
 
         public Color GetColor(string name)
         {
-            if (_colors.TryGetValue(name, out var c)) return c;
-            return ShaderDefault(name) is Color d ? d : default(Color);
+            return _colors.TryGetValue(name, out var c) ? c : default(Color);
         }
 
         public void SetColor(string name, Color value)

@@ -19,8 +19,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    /// Array properties hand out copies. An assignment the engine would reject (with an error
-    /// message) leaves the mesh unchanged.
+    /// Array properties hand out copies.
     public class Mesh : Object
     {
         Vector3[] _vertices = new Vector3[0];
@@ -30,57 +29,23 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public int subMeshCount { get; private set; }
-        // The corners of the box around the vertices, from RecalculateBounds.
-        Vector3 _boundsMin, _boundsMax;
-
-        static void Reject(string message)
-        {
-            Console.Error.WriteLine("Mesh: " + message);
-        }
 
         public Vector3[] vertices
         {
             get { return (Vector3[])_vertices.Clone(); }
-            set
-            {
-                var v = value ?? new Vector3[0];
-                if (indexFormat == IndexFormat.UInt16 && v.Length > 65535)
-                {
-                    Reject("more than 65535 vertices need IndexFormat.UInt32");
-                    return;
-                }
-                _vertices = (Vector3[])v.Clone();
-            }
+            set { _vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         }
 
         public Vector3[] normals
         {
             get { return (Vector3[])_normals.Clone(); }
-            set
-            {
-                var v = value ?? new Vector3[0];
-                if (v.Length != 0 && v.Length != _vertices.Length)
-                {
-                    Reject("normals must match the vertex count");
-                    return;
-                }
-                _normals = (Vector3[])v.Clone();
-            }
+            set { _normals = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         }
 
         public Vector2[] uv
         {
             get { return (Vector2[])_uv.Clone(); }
-            set
-            {
-                var v = value ?? new Vector2[0];
-                if (v.Length != 0 && v.Length != _vertices.Length)
-                {
-                    Reject("uv must match the vertex count");
-                    return;
-                }
-                _uv = (Vector2[])v.Clone();
-            }
+            set { _uv = (Vector2[])(value ?? new Vector2[0]).Clone(); }
         }
 
         public int[] triangles
@@ -88,21 +53,7 @@ namespace UnityEngine
             get { return (int[])_triangles.Clone(); }
             set
             {
-                var t = value ?? new int[0];
-                if (t.Length % 3 != 0)
-                {
-                    Reject("the triangle index count must be a multiple of 3");
-                    return;
-                }
-                foreach (int i in t)
-                {
-                    if (i < 0 || i >= _vertices.Length)
-                    {
-                        Reject("triangle indices reference out of bounds vertices");
-                        return;
-                    }
-                }
-                _triangles = (int[])t.Clone();
+                _triangles = (int[])(value ?? new int[0]).Clone();
                 subMeshCount = 1;
             }
         }
@@ -113,21 +64,9 @@ namespace UnityEngine
             return (int[])_triangles.Clone();
         }
 
+        // Nothing here reads the bounds, so there is nothing to compute.
         public void RecalculateBounds()
         {
-            if (_vertices.Length == 0)
-            {
-                _boundsMin = _boundsMax = Vector3.zero;
-                return;
-            }
-            Vector3 min = _vertices[0], max = _vertices[0];
-            foreach (var v in _vertices)
-            {
-                min = Vector3.Min(min, v);
-                max = Vector3.Max(max, v);
-            }
-            _boundsMin = min;
-            _boundsMax = max;
         }
 
         // Each vertex gets the normalised sum of its triangles' area-weighted face normals

@@ -13,7 +13,6 @@ namespace UnityEngine
         int _id = Interlocked.Increment(ref s_nextId);
         string _name = "";
         internal bool destroyed;
-        internal bool keptOnLoad;
 
         public virtual string name
         {
@@ -31,7 +30,6 @@ namespace UnityEngine
         {
             _id = Interlocked.Increment(ref s_nextId);
             destroyed = false;
-            keptOnLoad = false;
         }
 
         internal virtual void DestroyNow()
@@ -51,11 +49,9 @@ namespace UnityEngine
             obj.DestroyNow();
         }
 
-        // There are no scene loads here, so the object only gets marked as kept.
+        // There are no scene loads here, so every object is kept already.
         public static void DontDestroyOnLoad(Object target)
         {
-            if (IsDead(target)) return;
-            target.keptOnLoad = true;
         }
 
         public static GameObject Instantiate(GameObject original)
@@ -113,19 +109,9 @@ namespace UnityEngine
             return owner.GetComponent<T>();
         }
 
-        public Component GetComponent(Type type)
-        {
-            return owner.GetComponent(type);
-        }
-
         public T[] GetComponentsInChildren<T>()
         {
             return owner.GetComponentsInChildren<T>(false);
-        }
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
-        {
-            return owner.GetComponentsInChildren<T>(includeInactive);
         }
 
         // Memberwise copy for Instantiate; the new GameObject attaches it.

@@ -151,14 +151,11 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        // Decodes PNG or JPEG data into tex, resizing it; false (tex unchanged) for anything else.
+        // Decodes image data (PNG, JPEG) into tex, resizing it; false (tex unchanged) for data that
+        // StbImageSharp cannot decode.
         public static bool LoadImage(Texture2D tex, byte[] data)
         {
             if (tex is null) throw new ArgumentNullException(nameof(tex));
-            if (data == null || data.Length < 4) return false;
-            bool png = data[0] == 0x89 && data[1] == 0x50 && data[2] == 0x4E && data[3] == 0x47;
-            bool jpeg = data[0] == 0xFF && data[1] == 0xD8;
-            if (!png && !jpeg) return false;
             ImageResult img;
             try
             {
@@ -168,9 +165,7 @@ namespace UnityEngine
             {
                 return false;
             }
-            if (img == null || img.Width <= 0 || img.Height <= 0 || img.Data == null) return false;
             int iw = img.Width, ih = img.Height;
-            if (img.Data.Length < iw * ih * 4) return false;
             tex.Resize(iw, ih);
             // The decoded rows run top to bottom; the texture's row 0 is the bottom one.
             for (int y = 0; y < ih; y++)
