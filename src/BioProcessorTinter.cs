@@ -31,6 +31,16 @@ public class BioProcessorTinter : MonoBehaviour
         if (TintRenderers(base.gameObject)) { _successCount++; }
     }
 
+    // Reading renderer.materials made instances that belong to this object, so they are
+    // destroyed with it.
+    private void OnDestroy()
+    {
+        foreach (MeshRenderer r in gameObject.GetComponentsInChildren<MeshRenderer>(true))
+        {
+            foreach (Material mat in r.materials) { Object.Destroy(mat); }
+        }
+    }
+
     private static bool TintRenderers(GameObject go)
     {
         bool any = false;

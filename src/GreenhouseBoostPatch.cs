@@ -562,7 +562,8 @@ namespace RecipesPP {
                     lines.Add($"{id}={(gmoOn ? 1 : 0)},{(pestOn ? 1 : 0)},{gmoQty},{pestQty},{gmoStep},{pestStep}");
                 }
                 File.WriteAllLines(Path.Combine(s_configDir, "greenhouse_boost.txt"), lines);
-            } catch (Exception) {
+            } catch (Exception e) {
+                Log.Warning($"Recipes++ greenhouse boost: the settings could not be saved: {e.Message}");
             }
         }
 
@@ -612,7 +613,8 @@ namespace RecipesPP {
                     if (gmoStep != 0) s_gmoSliderStep[id] = gmoStep;
                     if (pestStep != 0) s_pestSliderStep[id] = pestStep;
                 }
-            } catch (Exception) {
+            } catch (Exception e) {
+                Log.Warning($"Recipes++ greenhouse boost: the settings could not be read: {e.Message}");
             }
         }
 

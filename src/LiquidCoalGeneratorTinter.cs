@@ -37,6 +37,15 @@ public class LiquidCoalGeneratorTinter : MonoBehaviour
 			_successCount++;
 	}
 
+	// Reading renderer.materials made instances that belong to this object, so they are
+	// destroyed with it.
+	private void OnDestroy()
+	{
+		foreach (MeshRenderer renderer in gameObject.GetComponentsInChildren<MeshRenderer>(true))
+			foreach (Material mat in renderer.materials)
+				UnityEngine.Object.Destroy(mat);
+	}
+
 	private static bool TintRenderers(GameObject go)
 	{
 		bool anyNewlyTinted = false;

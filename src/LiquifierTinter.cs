@@ -34,6 +34,15 @@ namespace RecipesPP
                 _successCount++;
         }
 
+        // Reading renderer.materials made instances that belong to this object, so they are
+        // destroyed with it.
+        private void OnDestroy()
+        {
+            foreach (var renderer in gameObject.GetComponentsInChildren<MeshRenderer>(true))
+                foreach (var mat in renderer.materials)
+                    Object.Destroy(mat);
+        }
+
         /// <summary>
         /// Returns true if any material on any child MeshRenderer changed in this pass. Renderers
         /// added later are picked up on the next retry.

@@ -27,6 +27,15 @@ namespace RecipesPP
                 _successCount++;
         }
 
+        // Reading renderer.materials made instances that belong to this object, so they are
+        // destroyed with it.
+        void OnDestroy()
+        {
+            foreach (var rend in gameObject.GetComponentsInChildren<MeshRenderer>(true))
+                foreach (Material mat in rend.materials)
+                    Destroy(mat);
+        }
+
         static bool TintRenderers(GameObject go)
         {
             bool anyTinted = false;

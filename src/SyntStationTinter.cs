@@ -35,6 +35,15 @@ public class SyntStationTinter : MonoBehaviour
             _successCount++;
     }
 
+    // Reading renderer.materials made instances that belong to this object, so they are
+    // destroyed with it.
+    private void OnDestroy()
+    {
+        foreach (MeshRenderer renderer in gameObject.GetComponentsInChildren<MeshRenderer>(true))
+            foreach (Material material in renderer.materials)
+                Object.Destroy(material);
+    }
+
     private static readonly Dictionary<int, Texture2D> s_tintedTextureCache = new Dictionary<int, Texture2D>();
 
     private static bool TintRenderers(GameObject go)
