@@ -294,6 +294,13 @@ namespace GameplayPP
                         int[] indices = null;
                         if (indicesIdx.HasValue)
                             indices = ReadScalarAccessor(accessors[indicesIdx.Value], bufferViews, data, binOffset);
+                        else
+                        {
+                            // Without indices every three vertices in order make a triangle,
+                            // wound the other way as read indices are: 0, 1, 2 becomes 2, 1, 0.
+                            indices = new int[vertices.Length - vertices.Length % 3];
+                            for (int i = 0; i < indices.Length; i++) indices[i] = i - i % 3 + 2 - i % 3;
+                        }
 
                         var mesh = new Mesh();
                         mesh.name = meshName;

@@ -143,6 +143,9 @@ namespace RecipesPP.Tests
             Assert.Equal(0.73f, material.color.r, 2);
             Assert.Equal(new Color(1f, 0f, 0f, 1f), ((Texture2D)material.mainTexture).GetPixels()[0]);
             Assert.Equal(new Color(1.3f, 1.3f, 1.3f, 1f), GlbLoader.LoadFromBytes(Glb("[0.5,1,0,1]")).GetComponentsInChildren<MeshRenderer>()[0].sharedMaterial.color);
+            // Without an indices accessor the vertices make triangles in order, wound like read indices.
+            byte[] unindexed = Encoding.Latin1.GetBytes(Encoding.Latin1.GetString(Glb("[1,1,1,1]")).Replace("\"indices\":1,", "            "));
+            Assert.Equal(new[] { 2, 1, 0 }, GlbLoader.LoadFromBytes(unindexed).GetComponentsInChildren<MeshFilter>().Single().sharedMesh.triangles);
 
             byte[] oversizedJson = Glb("[1,1,1,1]");
             oversizedJson[12] = 0xFF; oversizedJson[13] = 0xFF;
