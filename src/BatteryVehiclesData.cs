@@ -65,13 +65,13 @@ namespace RecipesPP
                 startBatteryTruck(registrator, TruckT2BatteryId, "Truck T2 B", "Battery-electric pickup truck with a raised flat bed. Runs on charged 18650 cells with zero pollution.", "TruckT2", ICON_T2)
                     .SetProductOffsets(scaledFlatBedOffsets()).BuildAndAdd(),
                 startBatteryTruck(registrator, TruckT3LooseBatteryId, "Dump Truck B", "Battery-electric dump truck. 35% slower. Runs on charged 18650 cells with zero pollution.", "TruckT3Loose", ICON_T3L)
-                    .SetDrivingData(getT3HalfSpeedDrivingData).BuildAndAdd(),
+                    .SetDrivingData(getT3ReducedSpeedDrivingData).BuildAndAdd(),
                 startBatteryTruck(registrator, TruckT3FluidBatteryId, "Tank Truck B", "Battery-electric tank truck. 35% slower. Runs on charged 18650 cells with zero pollution.", "TruckT3Fluid", ICON_T3F)
-                    .SetDrivingData(getT3HalfSpeedDrivingData).BuildAndAdd(),
+                    .SetDrivingData(getT3ReducedSpeedDrivingData).BuildAndAdd(),
                 startBatteryTruck(registrator, HeavyHaulerBatteryId, "Heavy Hauler B", "Battery-electric heavy hauler. 35% slower. Runs on charged 18650 cells with zero pollution.", "TruckT3Loose", HEAVY_HAULER_ICON)
-                    .SetDrivingData(getT3HalfSpeedDrivingData).BuildAndAdd(),
+                    .SetDrivingData(getT3ReducedSpeedDrivingData).BuildAndAdd(),
                 startBatteryTruck(registrator, TerexBatteryId, "Terex Truck B", "Battery-electric haul truck. 35% slower. Runs on charged 18650 cells with zero pollution.", "TruckT3Loose", TEREX_ICON)
-                    .SetDrivingData(getT3HalfSpeedDrivingData).BuildAndAdd(),
+                    .SetDrivingData(getT3ReducedSpeedDrivingData).BuildAndAdd(),
                 startBatteryTruck(registrator, HeavyTankerBatteryId, "Heavy Tanker B", "Battery-electric heavy tanker. Runs on charged 18650 cells with zero pollution.", "TruckT3Fluid", HEAVY_TANKER_ICON)
                     .SetDrivingData(getTankerDrivingData).BuildAndAdd(),
                 createExcavatorBattery(registrator, protosDb),
@@ -110,16 +110,16 @@ namespace RecipesPP
         /// </summary>
         private static ImmutableArray<Vector3> scaledFlatBedOffsets()
         {
-            ImmutableArray<Vector3> immutableArray = FlatBedAttachmentProto.Gfx.ProductOffsetsTruckT2();
-            Vector3[] array = new Vector3[immutableArray.Length];
-            for (int i = 0; i < immutableArray.Length; i++)
+            ImmutableArray<Vector3> baseOffsets = FlatBedAttachmentProto.Gfx.ProductOffsetsTruckT2();
+            Vector3[] offsets = new Vector3[baseOffsets.Length];
+            for (int i = 0; i < baseOffsets.Length; i++)
             {
                 // Each product offset is raised by 0.55 on Y. X and Z stay the same.
-                array[i] = new Vector3(immutableArray[i].X, immutableArray[i].Y + 0.55f, immutableArray[i].Z);
+                offsets[i] = new Vector3(baseOffsets[i].X, baseOffsets[i].Y + 0.55f, baseOffsets[i].Z);
             }
-            return array.ToImmutableArray();
+            return offsets.ToImmutableArray();
         }
-        private DrivingData getT3HalfSpeedDrivingData(TruckProtoBuilder builder)
+        private DrivingData getT3ReducedSpeedDrivingData(TruckProtoBuilder builder)
         {
             // GetOrThrow throws unless TruckT3Loose is already in the database, so this must run
             // after the base vehicles are registered.
@@ -155,27 +155,27 @@ namespace RecipesPP
         }
         private ExcavatorProto createExcavatorBattery(ProtoRegistrator registrator, ProtosDb protosDb)
         {
-            ExcavatorProto orThrow = protosDb.GetOrThrow<ExcavatorProto>(new DynamicEntityProto.ID("ExcavatorHuge"));
+            ExcavatorProto baseExcavator = protosDb.GetOrThrow<ExcavatorProto>(new DynamicEntityProto.ID("ExcavatorHuge"));
             // GetField returns null if the public Graphics field is renamed or moved to a base
             // class, because DeclaredOnly is set, and the cast below then throws.
             var gfxField = typeof(ExcavatorProto).GetField("Graphics", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly);
-            ExcavatorProto.Gfx gfx = (ExcavatorProto.Gfx)gfxField.GetValue(orThrow);
+            ExcavatorProto.Gfx gfx = (ExcavatorProto.Gfx)gfxField.GetValue(baseExcavator);
             // A copy of the base graphics with only the icon replaced by EXCAVATOR_ICON.
             var newGfx = new ExcavatorProto.Gfx(gfx.PrefabPath, gfx.FrontContactPtsOffset, gfx.RearContactPtsOffset, gfx.DustParticles, gfx.ExhaustParticlesSpec, gfx.EngineSoundPath, gfx.MovementSoundPath, gfx.CabinModelName, gfx.LeftTrackModelName, gfx.RightTrackModelName,  gfx.SpacingBetweenTracks, gfx.TrackTextureLength, gfx.IdleStateName, gfx.PileParentPath, gfx.PileModelName, gfx.DigSounds, gfx.DumpSounds, Option.Some(EXCAVATOR_ICON), gfx.CabinAngleCompensation);
             // Reads the private truck-compatibility predicate of the base excavator, so the
             // battery variant accepts the same trucks. A rename of m_isTruckSupportedFunc makes
             // GetValue throw.
-            var truckSelector = typeof(ExcavatorProto).GetField("m_isTruckSupportedFunc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            Func<TruckProto, bool> value = (Func<TruckProto, bool>)truckSelector.GetValue(orThrow);
-            Option<FuelTankProto> fuelTankProto = orThrow.FuelTankProto;
+            var truckSupportedField = typeof(ExcavatorProto).GetField("m_isTruckSupportedFunc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Func<TruckProto, bool> isTruckSupported = (Func<TruckProto, bool>)truckSupportedField.GetValue(baseExcavator);
+            Option<FuelTankProto> fuelTankProto = baseExcavator.FuelTankProto;
             FuelTankProto fuelTank;
             if (fuelTankProto.HasValue)
             {
-                FuelTankProto value2 = fuelTankProto.Value;
+                FuelTankProto baseTank = fuelTankProto.Value;
                 // The battery lasts 75% as long as the base fuel, truncated by the int cast. For
                 // example, 1001 ticks becomes 750. Capacity is the base capacity plus 15.
-                Duration duration = Duration.FromTicks((int)((double)value2.Duration.Ticks * 0.75));
-                fuelTank = registrator.FuelTankProtoBuilder.Start(ExcavatorHugeBatteryId).SetReserve(value2.ReserveDuration).SetProduct(BatteryData.ChargedBatteryId, value2.Capacity + new Quantity(15), duration).BuildTank();
+                Duration duration = Duration.FromTicks((int)((double)baseTank.Duration.Ticks * 0.75));
+                fuelTank = registrator.FuelTankProtoBuilder.Start(ExcavatorHugeBatteryId).SetReserve(baseTank.ReserveDuration).SetProduct(BatteryData.ChargedBatteryId, baseTank.Capacity + new Quantity(15), duration).BuildTank();
             }
             else
             {
@@ -183,8 +183,8 @@ namespace RecipesPP
                 // minutes are fixed here.
                 fuelTank = registrator.FuelTankProtoBuilder.Start(ExcavatorHugeBatteryId).SetReserve(2.Minutes()).SetProduct(BatteryData.ChargedBatteryId, new Quantity(35), 9.Minutes()).BuildTank();
             }
-            Proto.Str str = Proto.CreateStr(ExcavatorHugeBatteryId, ModTranslation.Get("Huge Excavator B"), ModTranslation.Get("Battery-electric Huge Excavator with bucket capacity of 85. 20% slower. Runs on charged 18650 cells with zero pollution."), "name of the huge excavator battery vehicle");
-            ExcavatorProto excavatorProto = new ExcavatorProto(ExcavatorHugeBatteryId, str, orThrow.EntitySize, orThrow.Costs, orThrow.DrivingData, orThrow.RotatingCabinDriverProto, 85.Quantity(), orThrow.MinMiningDistance, orThrow.MaxMiningDistance, orThrow.MinedThicknessByDistance, orThrow.MineAnimations, orThrow.DumpAnimations, Option.Some(fuelTank), orThrow.PathFindingParams, orThrow.DisruptionByDistance, 180.Seconds(), value, newGfx, Option<DrivingEntityProto>.None, orThrow.VehicleQuotaCost, orThrow.MaxMiningOceanDepth);
+            Proto.Str strings = Proto.CreateStr(ExcavatorHugeBatteryId, ModTranslation.Get("Huge Excavator B"), ModTranslation.Get("Battery-electric Huge Excavator with bucket capacity of 85. 20% slower. Runs on charged 18650 cells with zero pollution."), "name of the huge excavator battery vehicle");
+            ExcavatorProto excavatorProto = new ExcavatorProto(ExcavatorHugeBatteryId, strings, baseExcavator.EntitySize, baseExcavator.Costs, baseExcavator.DrivingData, baseExcavator.RotatingCabinDriverProto, 85.Quantity(), baseExcavator.MinMiningDistance, baseExcavator.MaxMiningDistance, baseExcavator.MinedThicknessByDistance, baseExcavator.MineAnimations, baseExcavator.DumpAnimations, Option.Some(fuelTank), baseExcavator.PathFindingParams, baseExcavator.DisruptionByDistance, 180.Seconds(), isTruckSupported, newGfx, Option<DrivingEntityProto>.None, baseExcavator.VehicleQuotaCost, baseExcavator.MaxMiningOceanDepth);
             protosDb.Add(excavatorProto, false);
             return excavatorProto;
         }

@@ -15,9 +15,9 @@ namespace RecipesPP
         {
             ProtosDb prototypesDb = registrator.PrototypesDb;
 
-            ProductProto liquifiedcoalProto = prototypesDb.GetOrThrow<ProductProto>(LithiumData.LithiumId);
-            ProductProto syntheticproductProto = prototypesDb.GetOrThrow<ProductProto>(SyntheticDieselData.SyntheticDieselId);
-            ProductProto syntheticproduct2Proto = prototypesDb.GetOrThrow<ProductProto>(LiquifiedCoalData.LiquifiedCoalId);
+            ProductProto lithiumProto = prototypesDb.GetOrThrow<ProductProto>(LithiumData.LithiumId);
+            ProductProto syntheticDieselProto = prototypesDb.GetOrThrow<ProductProto>(SyntheticDieselData.SyntheticDieselId);
+            ProductProto liquifiedCoalProto = prototypesDb.GetOrThrow<ProductProto>(LiquifiedCoalData.LiquifiedCoalId);
 
             ProductProto crudeProto = prototypesDb.GetOrThrow<ProductProto>(Ids.Products.CrudeOil);
             ProductProto dieselProto = prototypesDb.GetOrThrow<ProductProto>(Ids.Products.Diesel);
@@ -28,11 +28,11 @@ namespace RecipesPP
             // Settlement3 takes 60 crude oil as payment and gives 40 units in return; every
             // contract here uses 0.1 upoints per 100 bought, 0.2 upoints per month and minimum
             // reputation 2.
-            AddContract(prototypesDb, Ids.World.Settlement3, crudeProto, 60, liquifiedcoalProto, 40, 0.1, 0.2, 2);
-            AddContract(prototypesDb, Ids.World.Settlement4, dieselProto, 30, liquifiedcoalProto, 40, 0.1, 0.2, 2);
-            AddContract(prototypesDb, Ids.World.SettlementForFuel, sulfurProto, 50, syntheticproductProto, 50, 0.1, 0.2, 2);
+            AddContract(prototypesDb, Ids.World.Settlement3, crudeProto, 60, lithiumProto, 40, 0.1, 0.2, 2);
+            AddContract(prototypesDb, Ids.World.Settlement4, dieselProto, 30, lithiumProto, 40, 0.1, 0.2, 2);
+            AddContract(prototypesDb, Ids.World.SettlementForFuel, sulfurProto, 50, syntheticDieselProto, 50, 0.1, 0.2, 2);
 
-            AddContract(prototypesDb, Ids.World.Settlement2, fuelGasProto, 65, syntheticproduct2Proto, 35, 0.1, 0.2, 2);
+            AddContract(prototypesDb, Ids.World.Settlement2, fuelGasProto, 65, liquifiedCoalProto, 35, 0.1, 0.2, 2);
 
             // The battery product is only looked up when batteries are enabled, because GetOrThrow
             // throws on a missing prototype.
@@ -51,12 +51,12 @@ namespace RecipesPP
         /// </summary>
         private static void AddContract(ProtosDb protosDb, EntityProto.ID villageId, ProductProto productToPayWith, int quantityToPayWith, ProductProto productToBuy, int quantityToBuy, double upointsPer100Bought, double upointsPerMonth, int minReputation)
         {
-            WorldMapVillageProto item = protosDb.GetOrThrow<WorldMapVillageProto>(villageId);
+            WorldMapVillageProto village = protosDb.GetOrThrow<WorldMapVillageProto>(villageId);
             // The ID joins both product IDs, as "Contract_<bought>_For_<paid>", so a second
             // contract for the same pair would reuse the same ID.
-            ContractProto item2 = protosDb.Add(new ContractProto(new Proto.ID("Contract_" + productToBuy.Id.Value + "_For_" + productToPayWith.Id.Value), productToBuy.WithQuantity(quantityToBuy), productToPayWith.WithQuantity(quantityToPayWith), upointsPerMonth.Upoints(), upointsPer100Bought.Upoints(), minReputation), false);
+            ContractProto contract = protosDb.Add(new ContractProto(new Proto.ID("Contract_" + productToBuy.Id.Value + "_For_" + productToPayWith.Id.Value), productToBuy.WithQuantity(quantityToBuy), productToPayWith.WithQuantity(quantityToPayWith), upointsPerMonth.Upoints(), upointsPer100Bought.Upoints(), minReputation), false);
             // Add returns the extended list, so the result must be stored back on the village.
-            item.Contracts = item.Contracts.Add(item2);
+            village.Contracts = village.Contracts.Add(contract);
         }
     }
 }

@@ -121,7 +121,7 @@ namespace RecipesPP {
             BaseInspector<Farm> farmInspector = (BaseInspector<Farm>)(object)__instance;
 
             // GMO toggle button
-            ButtonIconText GhsBtn = TooltipExtensions.Tooltip(ButtonExtensions.Toggleable(new ButtonIconText(GMO_ICON_KEY, new LocStrFormatted(ModTranslation.Get("GMO"))), true), new LocStrFormatted(ModTranslation.Get("When enabled, this greenhouse consumes GMO seeds to increase crop yield by 18%.")), true, false, false)
+            ButtonIconText gmoButton = TooltipExtensions.Tooltip(ButtonExtensions.Toggleable(new ButtonIconText(GMO_ICON_KEY, new LocStrFormatted(ModTranslation.Get("GMO"))), true), new LocStrFormatted(ModTranslation.Get("When enabled, this greenhouse consumes GMO seeds to increase crop yield by 18%.")), true, false, false)
                 .OnClick(delegate() {
                     var farm = farmInspector.Entity;
                     if (farm == null) { return; }
@@ -136,15 +136,15 @@ namespace RecipesPP {
                     if (farm == null) { return false; }
                     bool value; s_gmoStates.TryGetValue(farm.Id.Value, out value); return value;
                 }));
-            GhsBtn.Visible(false);
-            GhsBtn.ObserveVisible((UiComponent)farmInspector.TopRightButtons, new Func<bool>(() => {
+            gmoButton.Visible(false);
+            gmoButton.ObserveVisible((UiComponent)farmInspector.TopRightButtons, new Func<bool>(() => {
                 var farm = farmInspector.Entity;
                 return farm != null && farm.Prototype.IsGreenhouse;
             }));
-            farmInspector.TopRightButtons.Add(GhsBtn);
+            farmInspector.TopRightButtons.Add(gmoButton);
 
             // Pesticide toggle button
-            ButtonIconText PestBtn = TooltipExtensions.Tooltip(ButtonExtensions.Toggleable(new ButtonIconText(PEST_ICON_KEY, new LocStrFormatted(ModTranslation.Get("Pesticide"))), true), new LocStrFormatted(ModTranslation.Get("When enabled, this greenhouse consumes pesticide to increase harvesting speed by 25%.")), true, false, false)
+            ButtonIconText pestButton = TooltipExtensions.Tooltip(ButtonExtensions.Toggleable(new ButtonIconText(PEST_ICON_KEY, new LocStrFormatted(ModTranslation.Get("Pesticide"))), true), new LocStrFormatted(ModTranslation.Get("When enabled, this greenhouse consumes pesticide to increase harvesting speed by 25%.")), true, false, false)
                 .OnClick(delegate() {
                     var farm = farmInspector.Entity;
                     if (farm == null) { return; }
@@ -157,12 +157,12 @@ namespace RecipesPP {
                     if (farm == null) { return false; }
                     bool value; s_pestStates.TryGetValue(farm.Id.Value, out value); return value;
                 }));
-            PestBtn.Visible(false);
-            PestBtn.ObserveVisible((UiComponent)farmInspector.TopRightButtons, new Func<bool>(() => {
+            pestButton.Visible(false);
+            pestButton.ObserveVisible((UiComponent)farmInspector.TopRightButtons, new Func<bool>(() => {
                 var farm = farmInspector.Entity;
                 return farm != null && farm.Prototype.IsGreenhouse;
             }));
-            farmInspector.TopRightButtons.Add(PestBtn);
+            farmInspector.TopRightButtons.Add(pestButton);
 
             // GMO buffer with capacity slider
             BufferWithSlider gmoBufferUi = new BufferWithSlider(updateBufferContentsWhenChanged: false, displayCaption: false);
@@ -191,14 +191,14 @@ namespace RecipesPP {
             buffersRow.Add(pestBufferUi);
 
             // Shared panel added to the inspector, visible only for greenhouses.
-            Panel cylinderPanel = farmInspector.AddPanel(buffersRow);
-            cylinderPanel.Visible(false);
-            cylinderPanel.ObserveVisible((UiComponent)farmInspector.MainBody, new Func<bool>(() => {
+            Panel buffersPanel = farmInspector.AddPanel(buffersRow);
+            buffersPanel.Visible(false);
+            buffersPanel.ObserveVisible((UiComponent)farmInspector.MainBody, new Func<bool>(() => {
                 var farm = farmInspector.Entity;
                 return farm != null && farm.Prototype.IsGreenhouse;
             }));
 
-            cylinderPanel.Observe<int>(new Func<int>(() => {
+            buffersPanel.Observe<int>(new Func<int>(() => {
                 var farm = farmInspector.Entity;
                 if (farm == null) return 0;
                 int val; s_gmoBuffer.TryGetValue(farm.Id.Value, out val); return val;
@@ -214,7 +214,7 @@ namespace RecipesPP {
             });
 
             // Sync slider step from state — greenhouses without a stored step show 0
-            cylinderPanel.Observe<int>(new Func<int>(() => {
+            buffersPanel.Observe<int>(new Func<int>(() => {
                 var farm = farmInspector.Entity;
                 if (farm == null) return 0;
                 int val; s_gmoSliderStep.TryGetValue(farm.Id.Value, out val); return val;
@@ -429,14 +429,14 @@ namespace RecipesPP {
             }
             // If the private field is missing, the cached yield display is left unboosted instead
             // of failing.
-            FieldInfo ayField = typeof(Farm).GetField("m_avgYieldPerYear", BindingFlags.NonPublic | BindingFlags.Instance);
-            if (ayField == null) {
+            FieldInfo avgYieldField = typeof(Farm).GetField("m_avgYieldPerYear", BindingFlags.NonPublic | BindingFlags.Instance);
+            if (avgYieldField == null) {
                 return;
             }
             // The cached array is modified in place through the reference returned by GetValue.
             // Each recompute starts from the game's own values, so the bonus is applied once per
             // recompute.
-            ProductQuantity[] estimates = (ProductQuantity[])ayField.GetValue(__instance);
+            ProductQuantity[] estimates = (ProductQuantity[])avgYieldField.GetValue(__instance);
             for (int i = 0; i < estimates.Length; i++) {
                 if (estimates[i].IsNotEmpty) {
                     Quantity bonus = estimates[i].Quantity.ScaledBy(18.Percent());

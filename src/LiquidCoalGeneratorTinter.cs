@@ -89,11 +89,11 @@ public class LiquidCoalGeneratorTinter : MonoBehaviour
 			// Weighted luminance, e.g. (0.5, 0.2, 0.1) gives 0.15 + 0.118 + 0.011 = 0.279.
 			float lum = c.r * 0.3f + c.g * 0.59f + c.b * 0.11f;
 			bool isRed = c.r > 0.4f && c.r > c.g * 1.5f && c.r > c.b * 1.5f;
-			// Despite the name, this matches blue-dominant colours; red takes precedence.
-			bool isOrange = c.b > 0.25f && c.b > c.r * 1.1f && !isRed;
+			// Red takes precedence over blue.
+			bool isBlue = c.b > 0.25f && c.b > c.r * 1.1f && !isRed;
 			bool isDark = c.r < 0.15f && c.g < 0.15f && c.b < 0.15f;
 
-			// Red is tested before dark and orange, so a colour matching several rules takes the
+			// Red is tested before dark and blue, so a colour matching several rules takes the
 			// first branch.
 			if (isRed)
 			{
@@ -113,7 +113,7 @@ public class LiquidCoalGeneratorTinter : MonoBehaviour
 					c.a));
 				changed = true;
 			}
-			else if (isOrange)
+			else if (isBlue)
 			{
 				mat.SetColor("_Color", new Color(
 					Mathf.Clamp01(lum * 0.45f + 0.1f),
@@ -160,7 +160,7 @@ public class LiquidCoalGeneratorTinter : MonoBehaviour
 				if (p.a < 0.01f) continue;
 				float lum = p.r * 0.3f + p.g * 0.59f + p.b * 0.11f;
 				bool isRed = p.r > 0.4f && p.r > p.g * 1.5f && p.r > p.b * 1.5f;
-				bool isOrange = p.b > 0.25f && p.b > p.r * 1.1f && !isRed;
+				bool isBlue = p.b > 0.25f && p.b > p.r * 1.1f && !isRed;
 				// Unlike the colour test, dark pixels need a 0.12 limit and mostly opaque alpha.
 				bool isDark = p.r < 0.12f && p.g < 0.12f && p.b < 0.12f && p.a > 0.5f;
 
@@ -182,7 +182,7 @@ public class LiquidCoalGeneratorTinter : MonoBehaviour
 						p.a);
 					anyTinted = true;
 				}
-				else if (isOrange)
+				else if (isBlue)
 				{
 					pixels[i] = new Color(
 						Mathf.Clamp01(lum * 0.45f + 0.1f),

@@ -49,10 +49,10 @@ namespace RecipesPP
 
                 FieldInfo mapField = AccessTools.Field(typeof(Settlement), "m_foodTypesMap");
                 FieldInfo categoriesField = AccessTools.Field(typeof(Settlement), "m_foodCategories");
-                FieldInfo foodCategoriesField = AccessTools.Field(typeof(Settlement.FoodCategoryData), "FoodTypes");
+                FieldInfo foodTypesField = AccessTools.Field(typeof(Settlement.FoodCategoryData), "FoodTypes");
                 // Private field names are looked up by reflection; if any is absent the postfix
                 // exits without changing anything.
-                if (mapField == null || categoriesField == null || foodCategoriesField == null) return;
+                if (mapField == null || categoriesField == null || foodTypesField == null) return;
 
                 var map = mapField.GetValue(__instance) as Dict<ProductProto, Settlement.FoodData>;
                 if (map == null) return;
@@ -90,7 +90,7 @@ namespace RecipesPP
                         builder.Add(existing);
                     builder.Add(data);
 
-                    foodCategoriesField.SetValue(category, ImmutableArray.ToImmutableArray(builder));
+                    foodTypesField.SetValue(category, ImmutableArray.ToImmutableArray(builder));
                     map.TryAdd(food.Product, data);
                 }
             }

@@ -74,17 +74,16 @@ namespace RecipesPP
                 Color c = mat.GetColor("_Color");
                 float r = c.r, g = c.g, b = c.b;
 
-                // The flag named isGreen really tests for red-dominant colors, e.g. (0.8, 0.3,
-                // 0.2), and turns them green: (0.15, 0.72, 0.15).
-                bool isGreen = r > 0.4f && r > g * 1.5f && r > b * 1.5f;
+                // Red-dominant colors, e.g. (0.8, 0.3, 0.2), turn green: (0.15, 0.72, 0.15).
+                bool isRed = r > 0.4f && r > g * 1.5f && r > b * 1.5f;
                 // Blue-dominant colors become reddish from their luminance; e.g. (0.1, 0.2, 0.6)
                 // gives lum 0.214 and the new color (0.41, 0.14, 0.14).
-                bool isBlue  = b > 0.25f && b > r * 1.1f && !isGreen;
+                bool isBlue  = b > 0.25f && b > r * 1.1f && !isRed;
                 bool isBlack = r < 0.15f && g < 0.15f && b < 0.15f;
 
-                // The checks are ordered green, black, blue, so a color matching more than one
+                // The checks are ordered red, black, blue, so a color matching more than one
                 // rule takes the first.
-                if (isGreen)
+                if (isRed)
                 {
                     mat.SetColor("_Color", new Color(0.15f, r * 0.9f, 0.15f, c.a));
                     changed = true;
@@ -138,13 +137,13 @@ namespace RecipesPP
                     if (px.a < 0.01f) continue;
 
                     float lum = px.r * 0.30f + px.g * 0.59f + px.b * 0.11f;
-                    bool isGreen = px.r > 0.4f && px.r > px.g * 1.5f && px.r > px.b * 1.5f;
-                    bool isBlue  = px.b > 0.25f && px.b > px.r * 1.1f && !isGreen;
+                    bool isRed = px.r > 0.4f && px.r > px.g * 1.5f && px.r > px.b * 1.5f;
+                    bool isBlue  = px.b > 0.25f && px.b > px.r * 1.1f && !isRed;
                     // The texture black threshold of 0.12 is tighter than the 0.15 used for
                     // material colors, and only mostly opaque pixels count.
                     bool isBlack = px.r < 0.12f && px.g < 0.12f && px.b < 0.12f && px.a > 0.5f;
 
-                    if (isGreen)
+                    if (isRed)
                     {
                         pixels[i] = new Color(
                             Mathf.Clamp01(lum * 0.25f),

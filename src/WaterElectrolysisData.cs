@@ -21,17 +21,17 @@ class WaterElectrolysisData : IModData
         // GetOrThrow makes registration fail outright if either electrolyzer tier is absent.
         Mafi.Core.Factory.Machines.MachineProto electrolyzer = db.GetOrThrow<Mafi.Core.Factory.Machines.MachineProto>(Ids.Machines.Electrolyzer);
         Mafi.Core.Factory.Machines.MachineProto deoxoElectrolyzer = db.GetOrThrow<Mafi.Core.Factory.Machines.MachineProto>(Ids.Machines.ElectrolyzerT2);
-        var T1 = RecipeCompat.Start(registrator, RealisticElectrolysisT1Id, ModTranslation.Get("Water electrolysis (realistic)"), electrolyzer);
+        var recipeT1 = RecipeCompat.Start(registrator, RealisticElectrolysisT1Id, ModTranslation.Get("Water electrolysis (realistic)"), electrolyzer);
         // One water in, one oxygen and two hydrogen out, keeping the two-to-one hydrogen-to-oxygen
         // ratio of water splitting.
-        RecipeCompat.Finish(T1
+        RecipeCompat.Finish(recipeT1
             .AddInput(1, Ids.Products.Water, "*")
             .AddOutput(1, Ids.Products.Oxygen, "X")
             .AddOutput(2, Ids.Products.Hydrogen, "Y")
             .SetPowerMultiplier(420.Percent()),
             electrolyzer, 30.Seconds());
-        var T2 = RecipeCompat.Start(registrator, RealisticElectrolysisT2Id, ModTranslation.Get("Water electrolysis (realistic)"), deoxoElectrolyzer);
-        RecipeCompat.Finish(T2
+        var recipeT2 = RecipeCompat.Start(registrator, RealisticElectrolysisT2Id, ModTranslation.Get("Water electrolysis (realistic)"), deoxoElectrolyzer);
+        RecipeCompat.Finish(recipeT2
             .AddInput(1, Ids.Products.Water, "*")
             .AddOutput(1, Ids.Products.Oxygen, "X")
             .AddOutput(2, Ids.Products.Hydrogen, "Y")

@@ -44,9 +44,9 @@ namespace GameplayPP
             var root = new SimpleJson(json);
             var model = new GameObject("GLB_Model");
 
-            // This holds the top-level "meshes" array, not glTF nodes. Node transforms are never
-            // read, so every mesh sits at the model's local origin.
-            var nodes = root.GetArray("meshes");
+            // glTF nodes and their transforms are never read, so every mesh sits at the model's
+            // local origin.
+            var meshes = root.GetArray("meshes");
             var accessors = root.GetArray("accessors");
             var bufferViews = root.GetArray("bufferViews");
             var materials = root.GetArray("materials");
@@ -261,11 +261,11 @@ namespace GameplayPP
             int meshCount = 0;
             // Each primitive becomes its own child named after its mesh. An exception drops the
             // remaining primitives of that mesh only.
-            for (int mi = 0; mi < nodes.Count; mi++)
+            for (int mi = 0; mi < meshes.Count; mi++)
             {
                 try
                 {
-                    var meshDef = nodes[mi];
+                    var meshDef = meshes[mi];
                     string meshName = meshDef.GetString("name", $"Mesh_{mi}");
                     var primitives = meshDef.GetArray("primitives");
 
