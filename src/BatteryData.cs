@@ -1,5 +1,6 @@
 using System;
 using Mafi;
+using Mafi.Base;
 using Mafi.Core.Entities.Animations;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Recipes;
@@ -25,12 +26,12 @@ namespace RecipesPP {
         /// <summary>
         /// Model path shared by the empty and the charged cell.
         /// </summary>
-        private const string EMPTY_MODEL = "RecipesPP/BatteryCellModel";
+        private const string EMPTY_MODEL = BatteryModelPatch.MODEL_KEY;
         /// <summary>
         /// Same model as EMPTY_MODEL, and both cells also share BATTERY_ICON_KEY. The two cells
         /// look alike and are told apart only by name and description.
         /// </summary>
-        private const string CHARGED_MODEL = "RecipesPP/BatteryCellModel";
+        private const string CHARGED_MODEL = BatteryModelPatch.MODEL_KEY;
 
         /// <summary>
         /// Unity-generated plant icon.
@@ -90,14 +91,7 @@ namespace RecipesPP {
             MachineProto batteryPlant = registrator.MachineProtoBuilder
                 .Start(ModTranslation.Get("Battery Plant"), BatteryPlantId, "name of a machine")
                 .Description(ModTranslation.Get("Assembles empty 18650 lithium cells from refined lithium, steel and electronics, and charges them into energy-storing cells using electricity. Charged cells run battery trucks."), "short description of a machine")
-                .SetCost(Mafi.Base.EntityCostsBuilderExtensions
-                    .MaintenanceT2(
-                        Mafi.Base.EntityCostsBuilderExtensions
-                            .Steel(Mafi.Base.EntityCostsBuilderExtensions
-                                .CP3(Mafi.Base.EntityCostsBuilderExtensions
-                                    .CP2(Mafi.Base.EntityCostsBuilderExtensions.CP(Mafi.Base.Costs.Build, 60), 80), 40), 80)
-                            .Workers(8),
-                        12))
+                .SetCost(Costs.Build.CP(60).CP2(80).CP3(40).Steel(80).Workers(8).MaintenanceT2(12))
                 .SetElectricityConsumption(480.Kw())
                 .SetComputingConsumption(Computing.FromTFlops(8))
                 .SetCategories(machinesSub)

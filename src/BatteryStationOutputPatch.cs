@@ -112,9 +112,7 @@ namespace RecipesPP {
                 if (buffer.Quantity.IsNotPositive) return;
 
                 // Push the empty cells through every connected output.
-                ImmutableArray<IoPort>.Enumerator port = ((LayoutEntity)__instance).Ports.GetEnumerator();
-                while (port.MoveNext()) {
-                    IoPort p = port.Current;
+                foreach (IoPort p in __instance.Ports) {
                     if (!p.IsConnectedAsOutput) continue;
                     Quantity available = buffer.Quantity;
                     // Once the buffer is empty, the remaining ports are not tried.

@@ -131,27 +131,10 @@ namespace RecipesPP
         private DrivingData getTankerDrivingData(TruckProtoBuilder builder)
         {
             DrivingData drivingData = builder.ProtosDb.GetOrThrow<TruckProto>(new DynamicEntityProto.ID("TruckT3Loose")).DrivingData;
-            // The forward speed is scaled twice, to 58% and then 110%, about 63.8% overall. A
-            // speed of 10 becomes 5.8 and then 6.38.
-            RelTile1f maxForwardsSpeed = drivingData.MaxForwardsSpeed.ScaledBy(58.Percent());
-            RelTile1f rhs = maxForwardsSpeed.ScaledBy(110.Percent());
-            // The backward speed gets the same two scalings, stored through the reused local.
-            maxForwardsSpeed = drivingData.MaxBackwardsSpeed.ScaledBy(58.Percent());
-            RelTile1f rhs2 = maxForwardsSpeed.ScaledBy(110.Percent());
-            Percent steeringSpeedMult = drivingData.SteeringSpeedMult;
-            RelTile1f acceleration = drivingData.Acceleration;
-            RelTile1f braking = drivingData.Braking;
-            AngleDegrees1f maxSteeringAngle = drivingData.MaxSteeringAngle;
-            AngleDegrees1f maxSteeringSpeed = drivingData.MaxSteeringSpeed;
-            Fix32 brakingConservativness = drivingData.BrakingConservativness;
-            RelTile1f steeringAxleOffset = drivingData.SteeringAxleOffset;
-            RelTile1f nonSteeringAxleOffset = drivingData.NonSteeringAxleOffset;
-            Fix32 defOffsetSpeedByAngle;
-            defOffsetSpeedByAngle = default(Fix32);
-            Fix32 defOffsetSpeedByAngle2 = defOffsetSpeedByAngle;
-            // The local now holds the zero value for the last constructor argument, not a speed.
-            maxForwardsSpeed = default(RelTile1f);
-            return new DrivingData(rhs, rhs2, steeringSpeedMult, acceleration, braking, maxSteeringAngle, maxSteeringSpeed, brakingConservativness, steeringAxleOffset, nonSteeringAxleOffset, defOffsetSpeedByAngle2, maxForwardsSpeed);
+            // Both speeds are scaled twice, to 58% and then 110%, about 63.8% overall. A speed of
+            // 10 becomes 5.8 and then 6.38. The last two arguments are zero, not copied from the
+            // source.
+            return new DrivingData(drivingData.MaxForwardsSpeed.ScaledBy(58.Percent()).ScaledBy(110.Percent()), drivingData.MaxBackwardsSpeed.ScaledBy(58.Percent()).ScaledBy(110.Percent()), drivingData.SteeringSpeedMult, drivingData.Acceleration, drivingData.Braking, drivingData.MaxSteeringAngle, drivingData.MaxSteeringSpeed, drivingData.BrakingConservativness, drivingData.SteeringAxleOffset, drivingData.NonSteeringAxleOffset, default(Fix32), default(RelTile1f));
         }
         private ExcavatorProto createExcavatorBattery(ProtoRegistrator registrator, ProtosDb protosDb)
         {
@@ -174,7 +157,7 @@ namespace RecipesPP
                 FuelTankProto baseTank = fuelTankProto.Value;
                 // The battery lasts 75% as long as the base fuel, truncated by the int cast. For
                 // example, 1001 ticks becomes 750. Capacity is the base capacity plus 15.
-                Duration duration = Duration.FromTicks((int)((double)baseTank.Duration.Ticks * 0.75));
+                Duration duration = Duration.FromTicks((int)(baseTank.Duration.Ticks * 0.75));
                 fuelTank = registrator.FuelTankProtoBuilder.Start(ExcavatorHugeBatteryId).SetReserve(baseTank.ReserveDuration).SetProduct(BatteryData.ChargedBatteryId, baseTank.Capacity + new Quantity(15), duration).BuildTank();
             }
             else

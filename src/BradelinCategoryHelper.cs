@@ -15,17 +15,17 @@ public static class BradelinCategoryHelper
 	/// These string IDs must stay stable, since other registrations reference the subcategories by
 	/// them.
 	/// </summary>
-	public static readonly Mafi.Core.Prototypes.Proto.ID BradelinCategoryId = new Mafi.Core.Prototypes.Proto.ID("BradelinPP_Toolbar");
-	public static readonly Mafi.Core.Prototypes.Proto.ID PowerSubId = new Mafi.Core.Prototypes.Proto.ID("BradelinPP_Power");
-	public static readonly Mafi.Core.Prototypes.Proto.ID StorageSubId = new Mafi.Core.Prototypes.Proto.ID("BradelinPP_Storage");
-	public static readonly Mafi.Core.Prototypes.Proto.ID MachinesSubId = new Mafi.Core.Prototypes.Proto.ID("BradelinPP_Machines");
-	public static readonly Mafi.Core.Prototypes.Proto.ID TransportSubId = new Mafi.Core.Prototypes.Proto.ID("BradelinPP_Transport");
-	public static readonly Mafi.Core.Prototypes.Proto.ID OtherSubId = new Mafi.Core.Prototypes.Proto.ID("BradelinPP_Other");
+	public static readonly Proto.ID BradelinCategoryId = new Proto.ID("BradelinPP_Toolbar");
+	public static readonly Proto.ID PowerSubId = new Proto.ID("BradelinPP_Power");
+	public static readonly Proto.ID StorageSubId = new Proto.ID("BradelinPP_Storage");
+	public static readonly Proto.ID MachinesSubId = new Proto.ID("BradelinPP_Machines");
+	public static readonly Proto.ID TransportSubId = new Proto.ID("BradelinPP_Transport");
+	public static readonly Proto.ID OtherSubId = new Proto.ID("BradelinPP_Other");
 
 	/// <summary>
 	/// Makes sure the category and its subcategories exist and returns the given subcategory ID.
 	/// </summary>
-	public static Mafi.Core.Prototypes.Proto.ID GetSubCategory(ProtoRegistrator registrator, Mafi.Core.Prototypes.Proto.ID subId)
+	public static Proto.ID GetSubCategory(ProtoRegistrator registrator, Proto.ID subId)
 	{
 		// Every call re-checks the database, so it is harmless to call once per building
 		// registration; the passed ID is returned unchanged even if it is none of the five below.
@@ -62,15 +62,15 @@ public static class BradelinCategoryHelper
 		}
 		// Each subcategory is checked independently, so a partial earlier registration is
 		// completed rather than duplicated.
-		if (!db.TryGetProto<ToolbarCategoryProto>(PowerSubId, out ToolbarCategoryProto powerSub))
+		if (!db.TryGetProto<ToolbarCategoryProto>(PowerSubId, out _))
 			db.Add(new ToolbarCategoryProto(PowerSubId, Proto.CreateStr(PowerSubId, ModTranslation.Get("Power"), null, ""), 0f, iconPath, false, "", null, null, mainCat));
-		if (!db.TryGetProto<ToolbarCategoryProto>(StorageSubId, out ToolbarCategoryProto storageSub))
+		if (!db.TryGetProto<ToolbarCategoryProto>(StorageSubId, out _))
 			db.Add(new ToolbarCategoryProto(StorageSubId, Proto.CreateStr(StorageSubId, ModTranslation.Get("Storage"), null, ""), 1f, iconPath, false, "", null, null, mainCat));
-		if (!db.TryGetProto<ToolbarCategoryProto>(MachinesSubId, out ToolbarCategoryProto machinesSub))
+		if (!db.TryGetProto<ToolbarCategoryProto>(MachinesSubId, out _))
 			db.Add(new ToolbarCategoryProto(MachinesSubId, Proto.CreateStr(MachinesSubId, ModTranslation.Get("Machines"), null, ""), 2f, iconPath, false, "", null, null, mainCat));
-        if (!db.TryGetProto<ToolbarCategoryProto>(TransportSubId, out ToolbarCategoryProto transportSub))
+        if (!db.TryGetProto<ToolbarCategoryProto>(TransportSubId, out _))
             db.Add(new ToolbarCategoryProto(TransportSubId, Proto.CreateStr(TransportSubId, ModTranslation.Get("Transport"), null, ""), 3f, iconPath, false, "", null, null, mainCat));
-        if (!db.TryGetProto<ToolbarCategoryProto>(OtherSubId, out ToolbarCategoryProto otherSub))
+        if (!db.TryGetProto<ToolbarCategoryProto>(OtherSubId, out _))
             db.Add(new ToolbarCategoryProto(OtherSubId, Proto.CreateStr(OtherSubId, ModTranslation.Get("Other"), null, ""), 4f, iconPath, false, "", null, null, mainCat));
 
     }

@@ -118,10 +118,10 @@ namespace RecipesPP {
         private static void CtorPostfix(FarmInspector __instance) {
             // The lambdas below capture the inspector and read Entity each time, so one inspector
             // instance serves whichever farm is currently selected.
-            BaseInspector<Farm> farmInspector = (BaseInspector<Farm>)(object)__instance;
+            BaseInspector<Farm> farmInspector = __instance;
 
             // GMO toggle button
-            ButtonIconText gmoButton = TooltipExtensions.Tooltip(ButtonExtensions.Toggleable(new ButtonIconText(GMO_ICON_KEY, new LocStrFormatted(ModTranslation.Get("GMO"))), true), new LocStrFormatted(ModTranslation.Get("When enabled, this greenhouse consumes GMO seeds to increase crop yield by 18%.")), true, false, false)
+            ButtonIconText gmoButton = new ButtonIconText(GMO_ICON_KEY, new LocStrFormatted(ModTranslation.Get("GMO"))).Toggleable(true).Tooltip(new LocStrFormatted(ModTranslation.Get("When enabled, this greenhouse consumes GMO seeds to increase crop yield by 18%.")), true, false, false)
                 .OnClick(delegate() {
                     var farm = farmInspector.Entity;
                     if (farm == null) { return; }
@@ -131,20 +131,20 @@ namespace RecipesPP {
                     bool value; s_gmoStates.TryGetValue(id, out value);
                     s_gmoStates[id] = !value;
                 }, false)
-                .ObserveSelected<ButtonIconText>(new Func<bool>(() => {
+                .ObserveSelected(() => {
                     var farm = farmInspector.Entity;
                     if (farm == null) { return false; }
                     bool value; s_gmoStates.TryGetValue(farm.Id.Value, out value); return value;
-                }));
+                });
             gmoButton.Visible(false);
-            gmoButton.ObserveVisible((UiComponent)farmInspector.TopRightButtons, new Func<bool>(() => {
+            gmoButton.ObserveVisible(farmInspector.TopRightButtons, () => {
                 var farm = farmInspector.Entity;
                 return farm != null && farm.Prototype.IsGreenhouse;
-            }));
+            });
             farmInspector.TopRightButtons.Add(gmoButton);
 
             // Pesticide toggle button
-            ButtonIconText pestButton = TooltipExtensions.Tooltip(ButtonExtensions.Toggleable(new ButtonIconText(PEST_ICON_KEY, new LocStrFormatted(ModTranslation.Get("Pesticide"))), true), new LocStrFormatted(ModTranslation.Get("When enabled, this greenhouse consumes pesticide to increase harvesting speed by 25%.")), true, false, false)
+            ButtonIconText pestButton = new ButtonIconText(PEST_ICON_KEY, new LocStrFormatted(ModTranslation.Get("Pesticide"))).Toggleable(true).Tooltip(new LocStrFormatted(ModTranslation.Get("When enabled, this greenhouse consumes pesticide to increase harvesting speed by 25%.")), true, false, false)
                 .OnClick(delegate() {
                     var farm = farmInspector.Entity;
                     if (farm == null) { return; }
@@ -152,35 +152,35 @@ namespace RecipesPP {
                     bool value; s_pestStates.TryGetValue(id, out value);
                     s_pestStates[id] = !value;
                 }, false)
-                .ObserveSelected<ButtonIconText>(new Func<bool>(() => {
+                .ObserveSelected(() => {
                     var farm = farmInspector.Entity;
                     if (farm == null) { return false; }
                     bool value; s_pestStates.TryGetValue(farm.Id.Value, out value); return value;
-                }));
+                });
             pestButton.Visible(false);
-            pestButton.ObserveVisible((UiComponent)farmInspector.TopRightButtons, new Func<bool>(() => {
+            pestButton.ObserveVisible(farmInspector.TopRightButtons, () => {
                 var farm = farmInspector.Entity;
                 return farm != null && farm.Prototype.IsGreenhouse;
-            }));
+            });
             farmInspector.TopRightButtons.Add(pestButton);
 
             // GMO buffer with capacity slider
             BufferWithSlider gmoBufferUi = new BufferWithSlider(updateBufferContentsWhenChanged: false, displayCaption: false);
             gmoBufferUi.ProductName(new LocStrFormatted(ModTranslation.Get("Stored GMO")), null);
             BufferSlider gmoSlider = gmoBufferUi.AddFertilityTargetSlider().ProductIcon(GMO_ICON_KEY)
-                .OnValueChanged(new Action<int>((int newStep) => {
+                .OnValueChanged((int newStep) => {
                     var farm = farmInspector.Entity;
                     if (farm != null) s_gmoSliderStep[farm.Id.Value] = newStep;
-                }));
+                });
 
             // Pesticide buffer with capacity slider
             BufferWithSlider pestBufferUi = new BufferWithSlider(updateBufferContentsWhenChanged: false, displayCaption: false);
             pestBufferUi.ProductName(new LocStrFormatted(ModTranslation.Get("Stored Pesticide")), null);
             BufferSlider pestSlider = pestBufferUi.AddFertilityTargetSlider().ProductIcon(PEST_ICON_KEY)
-                .OnValueChanged(new Action<int>((int newStep) => {
+                .OnValueChanged((int newStep) => {
                     var farm = farmInspector.Entity;
                     if (farm != null) s_pestSliderStep[farm.Id.Value] = newStep;
-                }));
+                });
 
             // Row container — two BufferWithSlider columns side by side
             Row buffersRow = new Row();
@@ -193,20 +193,20 @@ namespace RecipesPP {
             // Shared panel added to the inspector, visible only for greenhouses.
             Panel buffersPanel = farmInspector.AddPanel(buffersRow);
             buffersPanel.Visible(false);
-            buffersPanel.ObserveVisible((UiComponent)farmInspector.MainBody, new Func<bool>(() => {
+            buffersPanel.ObserveVisible(farmInspector.MainBody, () => {
                 var farm = farmInspector.Entity;
                 return farm != null && farm.Prototype.IsGreenhouse;
-            }));
+            });
 
-            buffersPanel.Observe<int>(new Func<int>(() => {
+            buffersPanel.Observe<int>(() => {
                 var farm = farmInspector.Entity;
                 if (farm == null) return 0;
                 int val; s_gmoBuffer.TryGetValue(farm.Id.Value, out val); return val;
-            })).Observe<int>(new Func<int>(() => {
+            }).Observe<int>(() => {
                 var farm = farmInspector.Entity;
                 if (farm == null) return 0;
                 int val; s_pestBuffer.TryGetValue(farm.Id.Value, out val); return val;
-            })).Do((Action<int, int>)delegate(int gmoQty, int pestQty) {
+            }).Do(delegate(int gmoQty, int pestQty) {
                 // The bar is always drawn against the full 40-unit maximum, not the slider-limited
                 // cap.
                 gmoBufferUi.Values(gmoQty, GMO_BUFFER_MAX);
@@ -214,15 +214,15 @@ namespace RecipesPP {
             });
 
             // Sync slider step from state — greenhouses without a stored step show 0
-            buffersPanel.Observe<int>(new Func<int>(() => {
+            buffersPanel.Observe<int>(() => {
                 var farm = farmInspector.Entity;
                 if (farm == null) return 0;
                 int val; s_gmoSliderStep.TryGetValue(farm.Id.Value, out val); return val;
-            })).Observe<int>(new Func<int>(() => {
+            }).Observe<int>(() => {
                 var farm = farmInspector.Entity;
                 if (farm == null) return 0;
                 int val; s_pestSliderStep.TryGetValue(farm.Id.Value, out val); return val;
-            })).Do((Action<int, int>)delegate(int gmoStep, int pestStep) {
+            }).Do(delegate(int gmoStep, int pestStep) {
                 // Passing 40 as the maximum keeps the slider in the same units as the buffer bar.
                 gmoSlider.Value(gmoStep, new Quantity(GMO_BUFFER_MAX));
                 pestSlider.Value(pestStep, new Quantity(PEST_BUFFER_MAX));

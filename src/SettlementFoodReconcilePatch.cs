@@ -90,7 +90,7 @@ namespace RecipesPP
                         builder.Add(existing);
                     builder.Add(data);
 
-                    foodTypesField.SetValue(category, ImmutableArray.ToImmutableArray(builder));
+                    foodTypesField.SetValue(category, builder.ToImmutableArray());
                     map.TryAdd(food.Product, data);
                 }
             }

@@ -258,7 +258,6 @@ namespace GameplayPP
             }
 
             // --- Build mesh objects ---
-            int meshCount = 0;
             // Each primitive becomes its own child named after its mesh. An exception drops the
             // remaining primitives of that mesh only.
             for (int mi = 0; mi < meshes.Count; mi++)
@@ -327,8 +326,6 @@ namespace GameplayPP
                             renderer.sharedMaterial = unityMaterials[matIdx.Value];
                         else
                             renderer.sharedMaterial = new Material(standardShader);
-
-                        meshCount++;
                     }
                 }
                 catch (Exception) { }
